@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace MandiraLot;
 
@@ -12,7 +12,7 @@ namespace MandiraLot;
 public static partial class Ml {
     // --- İz Sür (çok kaynaklı; değiştirmenin geriye + ileriye eksiksiz gösterimi) ---
     /// <summary>Bir kaydın partiler üzerinden geriye referans adımı.</summary>
-    public static (string etiket, List<long> partiler) IzleCoz(Uygulama app, string tur, long id) {
+    public static (string Baslik, List<long> Kimlikler) IzleCoz(Uygulama app, string tur, long id) {
         var parti = new List<long>();
         var etiket = string.Empty;
         switch (tur) {
@@ -52,10 +52,6 @@ public static partial class Ml {
         return (etiket, parti.Where(x => x != 0).Distinct().ToList());
     }
 
-    public sealed class GeriIz(Kayit parti, Kayit urun, List<SutIz> sut, List<GirdiIz> girdi, List<Kayit> kontroller);
-    public readonly record struct SutIz(Kayit Kabul, decimal Miktar, List<Kayit> Kalemler);
-    public readonly record struct GirdiIz(Kayit Lot, decimal Miktar);
-
     /// <summary>Bir partinin saha/tank/sütçü/yem/ambalaj lot+belge+kabul+kalite (geri uç).</summary>
     public static List<GeriIz> IzleGeri(Uygulama app, IEnumerable<long> partiler) {
         var r = new List<GeriIz>();
@@ -85,9 +81,6 @@ public static partial class Ml {
         }
         return r;
     }
-
-    public sealed class IleriIz(Dictionary<long, Kayit> lotlar, List<Kayit> sevk, Dictionary<long, MusteriIz> musteriler);
-    public sealed class MusteriIz { public Kayit Musteri; public long Adet; public decimal Kg; public string Son = string.Empty; public List<string> Lotlar = []; }
 
     /// <summary>Partilerin mamul lotları, sevk satırları ve etkilenen müşteriler (ileri uç).</summary>
     public static IleriIz IzleIleri(Uygulama app, List<long> partiler) {
@@ -232,14 +225,12 @@ public static partial class Ml {
     }
 
     // --- gün-sonu süt denetimi ve fire ---
-    public sealed class Denge { public decimal Kabul, Islenen, Cig, Imha, Kalan, Iade, Kayip, Fark, KayipYuzde; public SortedDictionary<string, Denge> Gunler = []; public void Ekle(decimal kabul, decimal islenen, decimal cig, decimal imhaP, decimal kalan, decimal kayip, decimal iade) { Kabul += kabul; Islenen += islenen; Cig += cig; Imha += imhaP; Kalan += kalan; Kayip += kayip; Iade += iade; } }
-
     public static Denge SutDengesi(Uygulama app, string bas, string bit) {
         var d = new Denge();
         foreach (var k in app.Db.Satirlar("SELECT * FROM `sut_kabul` WHERE `tarih` >= ? AND `tarih` <= ? ORDER BY `tarih`", bas, bit)) {
             var gun = k.Metin("tarih");
-            // Days are keyed by the raw date text in a SortedDictionary, so the days come out in
-            // text order.
+            // Days are keyed by the raw date text and added as the rows come (ordered by date), so
+            // the days come out in date order.
             if (!d.Gunler.TryGetValue(gun, out var g)) { d.Gunler[gun] = g = new Denge(); }
             var toplam = k.Ondalik("toplam_litre"); var isl = k.Ondalik("kullanilan_litre"); var cig = k.Ondalik("cig_satis_litre");
             var durum = k.Metin("durum");
@@ -268,8 +259,6 @@ public static partial class Ml {
     }
 
     // --- sevk belgesi satırı hesabı ---
-    public sealed record SevkHesap(Kayit Lot, Kayit Urun, long Adet, decimal Kg, string Birim, decimal Fiyat, decimal Kdv, decimal Iskonto, decimal Ara, decimal Net, decimal KdvTutar);
-
     public static SevkHesap SevkSatir(Uygulama app, Kayit k, string tur) {
         var lot = Satir(app, "mamul_lot", k["mamul_lot_id"]);
         var urun = lot != null ? Satir(app, "urun", lot["urun_id"]) : null;

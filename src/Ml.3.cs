@@ -256,7 +256,7 @@ namespace MandiraLot
         // Kabulün litre fiyatı: taban fiyat + yağ/protein primi (referanstan her 0,1 puan fark için)
         // + soğutmalı tank primi + üreticinin özel fiyat farkı − somatik hücre ve bakteri cezaları.
         // Negatif prim, prim alt sınırıyla kısılır; sonuç sıfırın altına inmez.
-        public static Fiyat SutFiyati(Kayit tr, Kayit k, Kayit u)
+        public static Fiyat SutFiyati(Kayit tr, Kayit k, Kayit? u = null)
         {
             if(tr == null) return new Fiyat(0, 0, true); // tarifesiz: fiyatsız kabul
             decimal baz = tr.Ondalik("baz_fiyat"), prim = 0;

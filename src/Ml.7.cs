@@ -8,11 +8,6 @@ namespace MandiraLot;
 
 public static partial class Ml
 {
-    public sealed partial record Fiyat
-    {
-        public bool Tarifesiz { get; init; }
-    }
-
     public sealed record TankOneri(Dictionary<long, Kayit> Tanklar, Dictionary<long, decimal> Oneri);
 
     /// <summary>

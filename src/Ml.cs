@@ -1,5 +1,5 @@
 using System.Globalization;
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace MandiraLot;
 
@@ -144,12 +144,6 @@ public static partial class Ml
         try { return app.Kaydet("cari_hareket", veri, id, kalem, secenek); }
         finally { SistemKaydi(false); }
     }
-
-    /// <summary>Bir üretici dönemi: hakedişe girmemiş kabul edilmiş süt satırlarından.</summary>
-    public sealed record HakedisHesap(
-        Kayit Uretici, long TeslimGun, decimal Litre, decimal? OrtYag, decimal? OrtProtein,
-        decimal BrutTutar, decimal PrimCeza, decimal NakliyeKesintisi, decimal Stopaj, decimal Bagkur,
-        decimal Mahsup, decimal DevredenBorc, decimal NetOdenecek);
 
     /// <summary>
     /// Belirtilen aralıkta hakedişe girmemiş kabul edilmiş süt kalemlerini üreticiye göre toplar;

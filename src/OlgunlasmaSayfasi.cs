@@ -45,7 +45,7 @@ public static class OlgunlasmaSayfasi
 
         void MamulAc(long pid)
         {
-            if (Gezgin.YeniKayit("mamul_lot", new { parti = pid }) is not null)
+            if (Gezgin.YeniKayit("mamul_lot", new { PartiId = pid }) is not null)
             {
                 KayitIslemleri.Duyur("uretim_partisi", pid);
                 b.Yenile();
