@@ -205,12 +205,12 @@ public static partial class Ml {
     /// <summary>Alerjen ibaresini **…** ile işaretle — aynı sözcükteki çekim eki de vurgulanır
     /// ("süt" → "sütünden" dahil).</summary>
     public static string AlerjenVurgula(string metin, string alerjen, Func<string, string> kacis) {
-        var alerjenler = alerjen.Split(',', ';').Select(x => x.Trim()).Where(x => x.Length > 0).SelectMany(a => new[] { Regex.Escape(a), Regex.Escape(Tr.TrKucuk(a)) }).Distinct().ToList();
+        var alerjenler = alerjen.Split(',', ';').Select(x => x.Trim()).Where(x => x.Length > 0).SelectMany(a => new[] { Regex.Escape(a), Regex.Escape(Tr.TrKucuk(a)), Regex.Escape(Tr.TrBuyuk(a)) }).Distinct().ToList();
         // With no allergens listed, the text is only escaped.
         if (alerjenler.Count == 0) { return kacis(metin); }
         // \p{L}* extends a match to the rest of the word, so inflected forms are highlighted too.
-        // Both the given and the Turkish-lowercased forms are alternatives, because IgnoreCase
-        // with CultureInvariant does not map Turkish İ/ı.
+        // The given, the Turkish-lowercased and the Turkish-uppercased forms are alternatives,
+        // because IgnoreCase with CultureInvariant does not map Turkish İ/ı.
         var desen = new Regex("(" + string.Join("|", alerjenler) + ")\\p{L}*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         var sb = new StringBuilder();
         int son = 0;

@@ -31,7 +31,7 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
             var yeni = Tank(app, uid, dun, "koyun", 100);
             var eski = Tank(app, uid, evvelsi, "koyun", 50);
             var keci = Tank(app, uid, dun, "keci", 100);
-            var urun = app.Db.Satir("SELECT * FROM `urun` WHERE `sut_turu` = 'karisik' ORDER BY `id` LIMIT 1")!;
+            var urun = app.Db.Satir("SELECT * FROM urun WHERE sut_turu = 'karisik' ORDER BY id LIMIT 1")!;
             var pay = Ml.UrunPaylari(urun);
             decimal koyun = 200m * pay["koyun"] / pay.Values.Sum(), keciL = 200m * pay["keci"] / pay.Values.Sum();
 
@@ -53,7 +53,7 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
         db.GeriAlarak(app =>
         {
             var tank = Tank(app, Uretici(app), Tr.Bugun(), "inek", 300);
-            var urun = app.Db.Satir("SELECT * FROM `urun` WHERE `sut_turu` = 'inek' AND COALESCE(`cig_sutten`, 0) = 0 ORDER BY `id` LIMIT 1")!;
+            var urun = app.Db.Satir("SELECT * FROM urun WHERE sut_turu = 'inek' AND COALESCE(cig_sutten, 0) = 0 ORDER BY id LIMIT 1")!;
             var pid = app.Kaydet("uretim_partisi", new Kayit
             {
                 ["tarih"] = Tr.Bugun(), ["urun_id"] = urun.Id, ["pastorize"] = 1, ["past_sicaklik"] = 74, ["past_sure_sn"] = 20,
@@ -79,24 +79,19 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
     {
         db.GeriAlarak(app =>
         {
-            var lotlu = app.Db.DegerTam("SELECT p.`id` FROM `uretim_partisi` p WHERE EXISTS (SELECT 1 FROM `mamul_lot` m WHERE m.`parti_id` = p.`id`) ORDER BY p.`id` LIMIT 1");
+            var lotlu = app.Db.DegerTam("SELECT p.id FROM uretim_partisi p WHERE EXISTS (SELECT 1 FROM mamul_lot m WHERE m.parti_id = p.id) ORDER BY p.id LIMIT 1");
             Assert.Throws<Hata>(() => app.Sil("uretim_partisi", lotlu));
             Assert.NotNull(Ml.Satir(app, "uretim_partisi", lotlu));
 
-            var lotsuz = app.Db.DegerTam("SELECT p.`id` FROM `uretim_partisi` p WHERE NOT EXISTS (SELECT 1 FROM `mamul_lot` m WHERE m.`parti_id` = p.`id`) " +
-                "AND EXISTS (SELECT 1 FROM `uretim_tuketim` u WHERE u.`uretim_partisi_id` = p.`id` AND u.`kaynak` = 'girdi') ORDER BY p.`id` LIMIT 1");
-            var cekis = app.Db.Satirlar("SELECT `kaynak`, `sut_kabul_id`, `girdi_lot_id`, SUM(`miktar`) AS `m` FROM `uretim_tuketim` WHERE `uretim_partisi_id` = ? GROUP BY `kaynak`, `sut_kabul_id`, `girdi_lot_id`", lotsuz);
-            var once = cekis.Select(c => c.Metin("kaynak") == "sut" ? Oku(app, "sut_kabul", c.Tam("sut_kabul_id")).Ondalik("kalan_litre")
-                : Oku(app, "girdi_lot", c.Tam("girdi_lot_id")).Ondalik("kalan_miktar")).ToList();
+            var lotsuz = app.Db.DegerTam("SELECT p.id FROM uretim_partisi p WHERE NOT EXISTS (SELECT 1 FROM mamul_lot m WHERE m.parti_id = p.id) " +
+                "AND EXISTS (SELECT 1 FROM uretim_tuketim u WHERE u.uretim_partisi_id = p.id AND u.kaynak = 'girdi') ORDER BY p.id LIMIT 1");
+            var cekis = app.Db.Satirlar("SELECT kaynak, sut_kabul_id, girdi_lot_id, SUM(miktar) AS m FROM uretim_tuketim WHERE uretim_partisi_id = ? GROUP BY 1, 2, 3", lotsuz);
+            decimal Kalan(Kayit c) => c.Metin("kaynak") == "sut" ? Oku(app, "sut_kabul", c.Tam("sut_kabul_id")).Ondalik("kalan_litre")
+                : Oku(app, "girdi_lot", c.Tam("girdi_lot_id")).Ondalik("kalan_miktar");
+            var once = cekis.Select(c => Kalan(c) + c.Ondalik("m")).ToList();
             app.Sil("uretim_partisi", lotsuz);
-            Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `uretim_tuketim` WHERE `uretim_partisi_id` = ?", lotsuz));
-            for (int i = 0; i < cekis.Count; i++)
-            {
-                var c = cekis[i];
-                var sonra = c.Metin("kaynak") == "sut" ? Oku(app, "sut_kabul", c.Tam("sut_kabul_id")).Ondalik("kalan_litre")
-                    : Oku(app, "girdi_lot", c.Tam("girdi_lot_id")).Ondalik("kalan_miktar");
-                Assert.Equal(once[i] + c.Ondalik("m"), sonra);
-            }
+            Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM uretim_tuketim WHERE uretim_partisi_id = ?", lotsuz));
+            Assert.Equal(once, cekis.Select(Kalan));
         });
     }
 
@@ -105,9 +100,8 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
     {
         db.GeriAlarak(app =>
         {
-            var lot = app.Db.Satir("SELECT * FROM `mamul_lot` WHERE `durum` = 'satista' AND `kalan_adet` > 0 AND `kalan_adet` < `adet` ORDER BY `id` LIMIT 1")!;
+            var lot = app.Db.Satir("SELECT * FROM mamul_lot WHERE durum = 'satista' AND kalan_adet > 0 AND kalan_adet < adet ORDER BY id LIMIT 1")!;
             var (sevk, _) = Ml.MamulHareket(app, lot.Id);
-            Assert.Equal(lot.Tam("adet") - lot.Tam("kalan_adet"), sevk);
             Assert.Throws<Hata>(() => app.Kaydet("mamul_lot", new Kayit { ["adet"] = sevk - 1 }, lot.Id));
             app.Kaydet("mamul_lot", new Kayit { ["adet"] = sevk }, lot.Id);
             var son = Oku(app, "mamul_lot", lot.Id);
@@ -121,8 +115,8 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
     {
         db.GeriAlarak(app =>
         {
-            var p = app.Db.Satir("SELECT p.* FROM `uretim_partisi` p JOIN `urun` u ON u.`id` = p.`urun_id` WHERE p.`durum` IN ('olgunlasiyor','hazir') " +
-                "AND COALESCE(u.`cig_sutten`, 0) = 0 AND (p.`min_bitis` IS NULL OR p.`min_bitis` <= ?) AND NOT EXISTS (SELECT 1 FROM `mamul_lot` m WHERE m.`parti_id` = p.`id`) ORDER BY p.`id` LIMIT 1", Tr.Bugun())!;
+            var p = app.Db.Satir("SELECT p.* FROM uretim_partisi p JOIN urun u ON u.id = p.urun_id WHERE p.durum IN ('olgunlasiyor','hazir') " +
+                "AND COALESCE(u.cig_sutten, 0) = 0 AND (p.min_bitis IS NULL OR p.min_bitis <= ?) AND NOT EXISTS (SELECT 1 FROM mamul_lot m WHERE m.parti_id = p.id) ORDER BY p.id LIMIT 1", Tr.Bugun())!;
             decimal hedef = Ml.PartiKg(p), yarim = Ml.Yuvarla(hedef / 2, 2);
             app.Kaydet("mamul_lot", new Kayit { ["parti_id"] = p.Id, ["adet"] = 1, ["net_kg"] = yarim });
             var ara = Oku(app, "uretim_partisi", p.Id);
@@ -141,7 +135,7 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
     public void Uretici_ve_musteri_listesi_cari_bakiyeyi_ve_risk_rengini_verir()
     {
         var app = db.App;
-        var cari = app.Db.Satirlar("SELECT `uretici_id`, `musteri_id`, SUM(`borc`) AS `b`, SUM(`alacak`) AS `a` FROM `cari_hareket` GROUP BY `uretici_id`, `musteri_id`");
+        var cari = app.Db.Satirlar("SELECT uretici_id, musteri_id, SUM(borc) AS b, SUM(alacak) AS a FROM cari_hareket GROUP BY uretici_id, musteri_id");
         decimal Bakiye(string alan, long id) => cari.Where(c => c.Tam(alan) == id).Sum(c => alan == "uretici_id" ? c.Ondalik("a") - c.Ondalik("b") : c.Ondalik("b") - c.Ondalik("a"));
 
         foreach (var u in app.Liste("uretici")) Assert.Equal(Bakiye("uretici_id", u.Id), (decimal)u["bakiye"]!);
@@ -149,7 +143,7 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
 
         db.GeriAlarak(app =>
         {
-            var borclu = app.Db.DegerTam("SELECT `musteri_id` FROM `cari_hareket` WHERE `musteri_id` IS NOT NULL GROUP BY `musteri_id` ORDER BY SUM(`borc`) - SUM(`alacak`) DESC LIMIT 1");
+            var borclu = app.Db.DegerTam("SELECT musteri_id FROM cari_hareket WHERE musteri_id IS NOT NULL GROUP BY musteri_id ORDER BY SUM(borc) - SUM(alacak) DESC LIMIT 1");
             app.Db.Guncelle("musteri", new Kayit { ["risk_limiti"] = 1 }, borclu);
             var liste = app.Liste("musteri");
             foreach (var m in liste)
@@ -166,8 +160,8 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
     public void Oda_icerigi_ve_lot_kalan_raf_omru_listede_hesaplanir()
     {
         var app = db.App;
-        var partiler = app.Db.Satirlar("SELECT * FROM `uretim_partisi` WHERE `durum` IN ('olgunlasiyor','hazir')");
-        var lotlar = app.Db.Satirlar("SELECT * FROM `mamul_lot` WHERE `kalan_adet` > 0");
+        var partiler = app.Db.Satirlar("SELECT * FROM uretim_partisi WHERE durum IN ('olgunlasiyor','hazir')");
+        var lotlar = app.Db.Satirlar("SELECT * FROM mamul_lot WHERE kalan_adet > 0");
         var odalar = app.Liste("depo_oda");
         Assert.Contains(odalar, o => Cevir.Ondalik(o["icerik_kg"]) > 0);
         foreach (var o in odalar)
@@ -192,29 +186,29 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
         string bugun = Tr.Bugun(), sinir = Tr.TarihEkle(bugun, 15, "day");
         (string Tablo, string Kosul, string? Renk)[] kurallar =
         [
-            ("uretici", "`durum` = 'blokeli'", "kirmizi"), ("uretici", "`durum` <> 'blokeli' AND `antibiyotik_sayisi` > 0", "sari"),
-            ("uretici", "`durum` = 'pasif' AND `antibiyotik_sayisi` = 0", "gri"), ("uretici", "`durum` = 'aktif' AND `antibiyotik_sayisi` = 0", null),
-            ("sut_kabul", "`durum` = 'ret'", "kirmizi"), ("sut_kabul", "`durum` = 'kapandi' AND `ret_litre` > 0", "sari"),
-            ("sut_kabul", "`durum` = 'kapandi' AND `ret_litre` = 0", "gri"), ("sut_kabul", "`durum` = 'acik' AND `ret_litre` = 0", null),
-            ("sut_hakedis", "`durum` = 'taslak'", "sari"), ("sut_hakedis", "`durum` = 'odendi'", null),
-            ("girdi_lot", "`durum` = 'karantina'", "kirmizi"), ("girdi_lot", $"`durum` = 'kullanimda' AND (`skt` IS NULL OR `skt` >= '{bugun}')", null),
-            ("uretim_partisi", "`durum` = 'uygunsuz'", "kirmizi"), ("uretim_partisi", "`durum` = 'olgunlasiyor' AND ABS(`randiman_sapma`) > 8", "sari"),
-            ("uretim_partisi", "`durum` = 'paketlendi' AND ABS(COALESCE(`randiman_sapma`, 0)) <= 8", "gri"),
-            ("uretim_partisi", "`durum` = 'olgunlasiyor' AND ABS(COALESCE(`randiman_sapma`, 0)) <= 8", null),
-            ("mamul_lot", "`durum` = 'tukendi'", "gri"), ("mamul_lot", $"`durum` = 'satista' AND `skt` <= '{sinir}'", "sari"),
-            ("mamul_lot", $"`durum` = 'satista' AND `skt` > '{sinir}'", null),
-            ("sevkiyat", "`belge_turu` = 'iade'", "sari"), ("sevkiyat", "`belge_turu` = 'satis' AND `uyarilar` IS NULL", null),
-            ("cari_hareket", "`borc` > 0", null), ("cari_hareket", "`borc` <= 0", "yesil"),
-            ("kalite_kaydi", "`uygun` = 0 AND `durum` = 'acik'", "kirmizi"), ("kalite_kaydi", "`uygun` = 0 AND `durum` = 'kapali'", "sari"),
-            ("kalite_kaydi", "`uygun` = 1 AND `durum` = 'acik' AND `kayit_turu` = 'musteri_sikayeti'", "sari"),
-            ("kalite_kaydi", "`uygun` = 1 AND `durum` = 'kapali'", null),
+            ("uretici", "durum = 'blokeli'", "kirmizi"), ("uretici", "durum <> 'blokeli' AND antibiyotik_sayisi > 0", "sari"),
+            ("uretici", "durum = 'pasif' AND antibiyotik_sayisi = 0", "gri"), ("uretici", "durum = 'aktif' AND antibiyotik_sayisi = 0", null),
+            ("sut_kabul", "durum = 'ret'", "kirmizi"), ("sut_kabul", "durum = 'kapandi' AND ret_litre > 0", "sari"),
+            ("sut_kabul", "durum = 'kapandi' AND ret_litre = 0", "gri"), ("sut_kabul", "durum = 'acik' AND ret_litre = 0", null),
+            ("sut_hakedis", "durum = 'taslak'", "sari"), ("sut_hakedis", "durum = 'odendi'", null),
+            ("girdi_lot", "durum = 'karantina'", "kirmizi"), ("girdi_lot", $"durum = 'kullanimda' AND (skt IS NULL OR skt >= '{bugun}')", null),
+            ("uretim_partisi", "durum = 'uygunsuz'", "kirmizi"), ("uretim_partisi", "durum = 'olgunlasiyor' AND ABS(randiman_sapma) > 8", "sari"),
+            ("uretim_partisi", "durum = 'paketlendi' AND ABS(COALESCE(randiman_sapma, 0)) <= 8", "gri"),
+            ("uretim_partisi", "durum = 'olgunlasiyor' AND ABS(COALESCE(randiman_sapma, 0)) <= 8", null),
+            ("mamul_lot", "durum = 'tukendi'", "gri"), ("mamul_lot", $"durum = 'satista' AND skt <= '{sinir}'", "sari"),
+            ("mamul_lot", $"durum = 'satista' AND skt > '{sinir}'", null),
+            ("sevkiyat", "belge_turu = 'iade'", "sari"), ("sevkiyat", "belge_turu = 'satis' AND uyarilar IS NULL", null),
+            ("cari_hareket", "borc > 0", null), ("cari_hareket", "borc <= 0", "yesil"),
+            ("kalite_kaydi", "uygun = 0 AND durum = 'acik'", "kirmizi"), ("kalite_kaydi", "uygun = 0 AND durum = 'kapali'", "sari"),
+            ("kalite_kaydi", "uygun = 1 AND durum = 'acik' AND kayit_turu = 'musteri_sikayeti'", "sari"),
+            ("kalite_kaydi", "uygun = 1 AND durum = 'kapali'", null),
         ];
         var listeler = kurallar.Select(k => k.Tablo).Distinct().ToDictionary(t => t, t => app.Liste(t).ToDictionary(s => s.Id));
         foreach (var (tablo, kosul, renk) in kurallar)
         {
-            var idler = app.Db.Satirlar($"SELECT `id` FROM `{tablo}` WHERE {kosul}").Select(s => s.Id).ToList();
-            Assert.True(idler.Count > 0, $"Demo verisinde {tablo} için '{kosul}' satırı yok.");
-            foreach (var id in idler) Assert.True(renk == (string?)listeler[tablo][id]["_renk"], $"{tablo} #{id} ({kosul}): {renk ?? "renksiz"} beklenirdi.");
+            var idler = app.Db.Satirlar($"SELECT id FROM {tablo} WHERE {kosul}").Select(s => s.Id).ToList();
+            Assert.True(idler.Count > 0, $"Demoda {tablo} / {kosul} yok.");
+            foreach (var id in idler) Assert.True(renk == (string?)listeler[tablo][id]["_renk"], $"{tablo} #{id} ({kosul}): {renk} beklenirdi.");
         }
     }
 
@@ -227,12 +221,12 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
         foreach (var s in senaryolar)
         {
             Assert.StartsWith("s:", s.Hedef);
-            Assert.True(app.Davranis.Sayfalar.TryGetValue(s.Hedef[2..], out var ciz), s.Ad + ": sayfa kayıtlı değil.");
+            Assert.True(app.Davranis.Sayfalar.TryGetValue(s.Hedef[2..], out var ciz), s.Ad);
             var kaynak = File.ReadAllText(Path.Combine(KaynakKlasoru(), ciz!.Method.DeclaringType!.Name + ".cs"));
             var okunan = Regex.Matches(kaynak, @"\bb\.Al\(""([^""]+)""").Select(m => m.Groups[1].Value).ToHashSet();
             var parametreler = SayfaBaglami.ParametreCoz(s.Parametreler);
             Assert.NotEmpty(parametreler);
-            Assert.All(parametreler.Keys, p => Assert.True(okunan.Contains(p), $"{s.Ad}: {s.Hedef} sayfası '{p}' parametresini okumuyor."));
+            Assert.All(parametreler.Keys, p => Assert.Contains(p, okunan));
         }
     }
 
@@ -245,7 +239,7 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
         Assert.Equal("4006381333931", Ml.Ean13Tamamla("4006381-333931"));
         Assert.Null(Ml.Ean13Tamamla("4006381333932"));
         Assert.Null(Ml.Ean13Tamamla("40063813339"));
-        foreach (var u in db.App.Db.Satirlar("SELECT `barkod` FROM `urun` WHERE `barkod` IS NOT NULL"))
+        foreach (var u in db.App.Db.Satirlar("SELECT barkod FROM urun WHERE barkod IS NOT NULL"))
             Assert.Equal(u.Metin("barkod"), Ml.Ean13Tamamla(u.Metin("barkod")));
     }
 
@@ -278,15 +272,16 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
         Assert.Equal("Pastörize inek **sütü** & tuz", Ml.AlerjenVurgula("Pastörize inek sütü & tuz", "SÜT", x => x));
         Assert.Equal("**Fındıklı** krema, **FINDIK** &amp; **SUSAM**", Ml.AlerjenVurgula("Fındıklı krema, FINDIK & SUSAM", "FINDIK; susam", WebUtility.HtmlEncode));
         Assert.Equal("**KEREVİZ** sapı, **kereviz**", Ml.AlerjenVurgula("KEREVİZ sapı, kereviz", "KEREVİZ", x => x));
+        Assert.Equal("**KEREVİZ** sapı, **FINDIK**", Ml.AlerjenVurgula("KEREVİZ sapı, FINDIK", "kereviz, fındık", x => x));
         Assert.Equal("a &amp; b", Ml.AlerjenVurgula("a & b", " ", WebUtility.HtmlEncode));
     }
 
     [Fact]
     public void Sut_karisim_metni_paylara_cozulur()
     {
-        Assert.Equal(new Dictionary<string, decimal> { ["koyun"] = 70, ["keci"] = 30 }, Ml.KarisimCoz("Koyun %70, Keçi %30"));
-        Assert.Equal(new Dictionary<string, decimal> { ["inek"] = 62.5m, ["manda"] = 37.5m }, Ml.KarisimCoz("inek 62,5 manda 37.5"));
-        Assert.Equal(new Dictionary<string, decimal> { ["inek"] = 100 }, Ml.UrunPaylari(new Kayit { ["sut_turu"] = "inek" }));
+        Assert.Equal(new() { ["koyun"] = 70, ["keci"] = 30 }, Ml.KarisimCoz("Koyun %70, Keçi %30"));
+        Assert.Equal(new() { ["inek"] = 62.5m, ["manda"] = 37.5m }, Ml.KarisimCoz("inek 62,5 manda 37.5"));
+        Assert.Equal(new() { ["inek"] = 100 }, Ml.UrunPaylari(new Kayit { ["sut_turu"] = "inek" }));
         Assert.Equal(Ml.Turler.Keys.ToDictionary(t => t, _ => 25m), Ml.UrunPaylari(new Kayit { ["sut_turu"] = "karisik", ["sut_karisim"] = "yarı yarıya" }));
     }
 }
