@@ -174,12 +174,8 @@ public sealed class SayiAlani : EtiketliAlan
     {
         get
         {
-            var t = Kutu.Text.Trim().Replace(" ", "");
-            if (t.Length == 0) return null;
-            bool okundu = t.Contains(',')
-                ? decimal.TryParse(t, NumberStyles.Number, TrKultur, out var d)
-                : decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out d);
-            if (!okundu) return null;
+            if (!CY.Veri.Cevir.SayisalMi(Kutu.Text)) return null;
+            var d = CY.Veri.Cevir.Ondalik(Kutu.Text);
             return min is { } m && d < m ? m : d;
         }
     }

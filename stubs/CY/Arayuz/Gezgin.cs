@@ -139,31 +139,11 @@ public static class Gezgin
 
     // ---------------------------------------------------------------- field dialog
 
-    /// <summary>A table column as the dialog sees it: name, SQL type, writable, option labels from its COMMENT.</summary>
-    private sealed record Sutun(string Ad, string Tur, bool Yazilir, Dictionary<string, string>? Secenekler);
+    /// <summary>The table's columns (cached by the data layer), with their option labels.</summary>
+    private static IEnumerable<KolonBilgisi> Sutunlar(Uygulama app, string tablo) => app.Db.Kolonlar(tablo).Values;
 
-    private static List<Sutun> Sutunlar(Uygulama app, string tablo)
-        => app.Db.Satirlar(
-                "SELECT `COLUMN_NAME` AS `ad`, `DATA_TYPE` AS `tur`, `EXTRA` AS `ek`, `COLUMN_COMMENT` AS `yorum` FROM `information_schema`.`COLUMNS` " +
-                "WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = ? ORDER BY `ORDINAL_POSITION`", tablo)
-            .Select(s => new Sutun(s.Metin("ad"), s.Metin("tur").ToLowerInvariant(),
-                s.Metin("ad") is not ("id" or "olusturma") && !s.Metin("ek").Contains("GENERATED", StringComparison.OrdinalIgnoreCase),
-                Secenekler(s.Metin("yorum"))))
-            .ToList();
-
-    /// <summary>"value=Label, value=Label" column comments as a map; null for any other comment.</summary>
-    private static Dictionary<string, string>? Secenekler(string yorum)
-    {
-        if (yorum.Length == 0) return null;
-        var d = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var parca in yorum.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-        {
-            int esit = parca.IndexOf('=');
-            if (esit <= 0) return null;
-            d[parca[..esit].Trim()] = parca[(esit + 1)..].Trim();
-        }
-        return d;
-    }
+    /// <summary>A column the dialog writes: not id, olusturma or a generated column.</summary>
+    private static bool Yazilir(KolonBilgisi k) => k.Ad is not ("id" or "olusturma") && !k.Uretilmis;
 
     /// <summary>
     /// The writable columns as text or choice fields, filled from degerler. On OK the changed fields (all filled ones
@@ -171,8 +151,8 @@ public static class Gezgin
     /// </summary>
     private static long? AlanDiyalogu(Uygulama app, string tablo, Kayit degerler, long? id, string baslik)
     {
-        var sutunlar = Sutunlar(app, tablo).Where(s => s.Yazilir).ToList();
-        var alanlar = new List<(Sutun Sutun, string Ilk, Func<string> Oku)>();
+        var sutunlar = Sutunlar(app, tablo).Where(Yazilir).ToList();
+        var alanlar = new List<(KolonBilgisi Sutun, string Ilk, Func<string> Oku)>();
         var form = new List<(UIElement, AlanGenisligi)>();
         foreach (var s in sutunlar)
         {
@@ -235,8 +215,11 @@ public static class Gezgin
         if (metin.Length == 0) return null;
         bool tamSayi = tur is "tinyint" or "smallint" or "mediumint" or "int" or "bigint";
         bool ondalik = tur is "decimal" or "double" or "float";
-        if ((tamSayi || ondalik) && decimal.TryParse(metin.Replace(',', '.'), NumberStyles.Number, Inv, out var d))
+        if ((tamSayi || ondalik) && Cevir.SayisalMi(metin))
+        {
+            var d = Cevir.Ondalik(metin);
             return tamSayi && d == decimal.Truncate(d) ? (long)d : d;
+        }
         return metin;
     }
 

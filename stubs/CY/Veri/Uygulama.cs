@@ -299,13 +299,7 @@ public class Uygulama
     public string Goster(string tablo, string alan, object? deger)
     {
         var metin = Cevir.Metin(deger);
-        if (!Db.Kolonlar(tablo).TryGetValue(alan, out var kolon)) return metin;
-        foreach (var parca in kolon.Yorum.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-        {
-            int esit = parca.IndexOf('=');
-            if (esit > 0 && parca[..esit].Trim() == metin) return parca[(esit + 1)..].Trim();
-        }
-        return metin;
+        return Db.Kolonlar(tablo).TryGetValue(alan, out var kolon) && kolon.Secenekler?.GetValueOrDefault(metin) is { } etiket ? etiket : metin;
     }
 
     /// <summary>Raises Bildirildi.</summary>

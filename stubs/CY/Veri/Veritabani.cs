@@ -222,4 +222,21 @@ public class Veritabani : IDisposable
 }
 
 /// <summary>A table column: name, SQL data type (lower case), generated or not, COMMENT.</summary>
-public sealed record KolonBilgisi(string Ad, string Tur, bool Uretilmis, string Yorum);
+public sealed record KolonBilgisi(string Ad, string Tur, bool Uretilmis, string Yorum)
+{
+    /// <summary>A "value=Label, value=Label" COMMENT as a map; null for any other comment.</summary>
+    public Dictionary<string, string>? Secenekler { get; } = SecenekCoz(Yorum);
+
+    private static Dictionary<string, string>? SecenekCoz(string yorum)
+    {
+        if (yorum.Length == 0) return null;
+        var d = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var parca in yorum.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        {
+            int esit = parca.IndexOf('=');
+            if (esit <= 0) return null;
+            d[parca[..esit].Trim()] = parca[(esit + 1)..].Trim();
+        }
+        return d;
+    }
+}
