@@ -38,11 +38,15 @@ public sealed class DemoVeritabani
     /// <summary>Gövdeyi bir işlem içinde çalıştırır ve her durumda geri alır.</summary>
     public void GeriAlarak(Action<Uygulama> govde) => App.Db.GeriAlarak(() => govde(App));
 
-    /// <summary>Gövdeyi verilen rolle çalıştırır; önceki oturum her durumda geri gelir.</summary>
+    /// <summary>Gövdeyi verilen rolle (oturumdaki kullanıcı kimliğiyle) çalıştırır.</summary>
     public void Rolle(string rol, Action govde)
+        => Oturumla(new Kayit { ["id"] = App.Kimlik.Kullanici?.Id, ["rol"] = rol, ["ad"] = "Test " + rol }, govde);
+
+    /// <summary>Gövdeyi verilen kullanıcı satırıyla çalıştırır; önceki oturum her durumda geri gelir.</summary>
+    public void Oturumla(Kayit kullanici, Action govde)
     {
         var onceki = App.Kimlik.Kullanici;
-        App.Kimlik.OturumAc(new Kayit { ["id"] = onceki?.Id, ["rol"] = rol, ["ad"] = "Test " + rol });
+        App.Kimlik.OturumAc(kullanici);
         try { govde(); }
         finally { App.Kimlik.OturumAc(onceki); }
     }

@@ -143,9 +143,7 @@ public sealed class IzSevkHakedisTestleri(DemoVeritabani db)
             // Her tabloda plasiyeri olmayan en az bir satır olsun.
             foreach (var t in tablolar) app.Db.Sorgu($"UPDATE `{t}` SET `plasiyer` = NULL ORDER BY `id` LIMIT 1");
             var plasiyer = app.Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `rol` = 'plasiyer' ORDER BY `id` LIMIT 1")!;
-            var onceki = app.Kimlik.Kullanici;
-            app.Kimlik.OturumAc(plasiyer);
-            try
+            db.Oturumla(plasiyer, () =>
             {
                 foreach (var t in tablolar)
                 {
@@ -153,8 +151,7 @@ public sealed class IzSevkHakedisTestleri(DemoVeritabani db)
                     Assert.NotEmpty(kendi);
                     Assert.Equal(kendi, app.Liste(t).Select(k => k.Id));
                 }
-            }
-            finally { app.Kimlik.OturumAc(onceki); }
+            });
             foreach (var t in tablolar)
                 Assert.Equal(app.Db.DegerTam($"SELECT COUNT(*) FROM `{t}`"), app.Liste(t).Count);
         });
