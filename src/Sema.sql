@@ -103,9 +103,9 @@ CREATE TABLE IF NOT EXISTS `sut_kabul` (
   `fis_no` VARCHAR(20) AS (CONCAT('SK-', LPAD(`id`, GREATEST(LENGTH(`id`), 6), '0'))) VIRTUAL,
   `tank_lot_no` VARCHAR(40) NULL,
   `tarih` DATE NULL,
-  `vardiya` VARCHAR(10) NULL,
-  `toplama` VARCHAR(20) NULL,
-  `hayvan_turu` VARCHAR(20) NULL,
+  `vardiya` VARCHAR(10) DEFAULT 'sabah',
+  `toplama` VARCHAR(20) DEFAULT 'kapi',
+  `hayvan_turu` VARCHAR(20) DEFAULT 'inek',
   `guzergah` VARCHAR(100) NULL,
   `arac_plaka` VARCHAR(20) NULL,
   `tank_sicaklik_c` DECIMAL(5,2) NULL,
@@ -178,7 +178,7 @@ CREATE TABLE IF NOT EXISTS `sut_hakedis` (
   `onay_tarihi` DATETIME NULL,
   `odeme_plan` DATE NULL,
   `odeme_tarihi` DATE NULL,
-  `e_mustahsil_durum` VARCHAR(20) NULL,
+  `e_mustahsil_durum` VARCHAR(20) DEFAULT 'hazir' COMMENT 'hazir=Hazır, disa_aktarildi=Aktarıldı, duzenlendi=Düzenlendi',
   `e_mustahsil_no` VARCHAR(40) NULL,
   `olusturma` DATETIME DEFAULT CURRENT_TIMESTAMP
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COMMENT='gorunum=no; belge=hakedis-pusulasi:Üretici hakediş pusulası';
@@ -258,7 +258,7 @@ CREATE TABLE IF NOT EXISTS `depo_oda` (
 CREATE TABLE IF NOT EXISTS `uretim_partisi` (
   `id` BIGINT AUTO_INCREMENT PRIMARY KEY,
   `parti_no` VARCHAR(20) AS (CONCAT('P', LPAD(`id`, GREATEST(LENGTH(`id`), 5), '0'))) VIRTUAL,
-  `tarih` DATE NULL,
+  `tarih` DATE DEFAULT (CURRENT_DATE),
   `urun_id` BIGINT NULL,
   `usta` BIGINT NULL,
   `pastorize` TINYINT(1) DEFAULT 0,
@@ -373,7 +373,7 @@ CREATE TABLE IF NOT EXISTS `musteri` (
 CREATE TABLE IF NOT EXISTS `sevkiyat` (
   `id` BIGINT AUTO_INCREMENT PRIMARY KEY,
   `belge_no` VARCHAR(20) AS (CONCAT('IRS-', LPAD(`id`, GREATEST(LENGTH(`id`), 6), '0'))) VIRTUAL,
-  `tarih` DATE NULL,
+  `tarih` DATE DEFAULT (CURRENT_DATE),
   `belge_turu` VARCHAR(10) DEFAULT 'satis' COMMENT 'satis=Satış, iade=İade, numune=Numune, imha=İmha',
   `musteri_id` BIGINT NULL,
   `plasiyer` BIGINT NULL,

@@ -15,10 +15,14 @@ public static class Baslat
 
     internal static AnaPencere? Pencere { get; private set; }
 
-    /// <summary>Prepares the app (Uygulama.Hazirla: connect, schema, registrations, session), then runs the main window.</summary>
+    /// <summary>
+    /// Prepares the app (Uygulama.Hazirla: connect, schema, registrations, session), signs in (or sets up the first
+    /// administrator) in the sign-in window, then runs the main window as that user.
+    /// </summary>
     public static int Calistir(ArayuzSektoru sektor, string[] args)
     {
-        var wpf = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+        // No shutdown when the sign-in window closes: the main window comes after it.
+        var wpf = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         wpf.Resources["OkBrush"] = Ui.Firca("yesil");
         wpf.Resources["DangerBrush"] = Ui.Firca("kirmizi");
         wpf.Resources["AnaBrush"] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(sektor.Marka.Renk));
@@ -34,7 +38,10 @@ public static class Baslat
         var app = App;
         // Window level: anything a click throws is reported, the window stays.
         wpf.DispatcherUnhandledException += (_, e) => { app.Bildir("hata", e.Exception.Message); e.Handled = true; };
+        if (new GirisPenceresi(app).ShowDialog() != true) return 0;
         Pencere = new AnaPencere(app);
+        wpf.MainWindow = Pencere;
+        wpf.ShutdownMode = ShutdownMode.OnMainWindowClose;
         return wpf.Run(Pencere);
     }
 }
@@ -67,10 +74,15 @@ internal sealed class AnaPencere : Window
         marka1.SetResourceReference(TextBlock.ForegroundProperty, "AnaBrush");
         var slogan = Ui.Ipucu(marka.Slogan);
         slogan.Margin = new Thickness(12, 2, 12, 10);
+        var kullanici = app.Kimlik.Kullanici;
+        var oturum = Ui.Ipucu("Oturum: " + kullanici?.Metin("ad") + " (" + app.Kimlik.Rol + ") · " + kullanici?.Metin("eposta"));
+        oturum.Margin = new Thickness(12, 0, 12, 10);
         DockPanel.SetDock(marka1, Dock.Top);
         DockPanel.SetDock(slogan, Dock.Top);
+        DockPanel.SetDock(oturum, Dock.Top);
         sol.Children.Add(marka1);
         sol.Children.Add(slogan);
+        sol.Children.Add(oturum);
         sol.Children.Add(hedefler);
 
         var ust = new DockPanel { Margin = new Thickness(16, 12, 16, 0) };

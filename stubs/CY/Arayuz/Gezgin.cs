@@ -1,9 +1,12 @@
 // Stand-in for the host framework (CY.Arayuz): navigation inside the main window (a table's list, a record,
-// a page, a report), the plain field dialog for new and edited rows, and printing a document.
+// a page, a report), the plain field dialog for new and edited rows (with a grid of their line items),
+// and printing a document.
+using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -146,8 +149,9 @@ public static class Gezgin
     private static bool Yazilir(KolonBilgisi k) => k.Ad is not ("id" or "olusturma") && !k.Uretilmis;
 
     /// <summary>
-    /// The writable columns as text or choice fields, filled from degerler. On OK the changed fields (all filled ones
-    /// for a new row) are saved with app.Kaydet; an error shows in the dialog and keeps it open. Returns the id, or null.
+    /// The writable columns as text or choice fields, filled from degerler, and for a table with line items a grid of
+    /// them. On OK the changed fields (all filled ones for a new row) and, when touched, the items are saved with
+    /// app.Kaydet; an error shows in the dialog and keeps it open. Returns the id, or null.
     /// </summary>
     private static long? AlanDiyalogu(Uygulama app, string tablo, Kayit degerler, long? id, string baslik)
     {
@@ -171,6 +175,15 @@ public static class Gezgin
             }
         }
 
+        var icerik = Ui.Dikey(12, Ui.Form([.. form]));
+        Func<List<Kayit>?>? kalemOku = null;
+        if (app.TabloBilgi(tablo).Kalem is { } kalem)
+        {
+            var (izgara, oku) = KalemIzgarasi(app, tablo, kalem, id);
+            icerik.Children.Add(Ui.Kart(izgara, "Kalemler"));
+            kalemOku = oku;
+        }
+
         var hataYazi = new TextBlock { Foreground = Ui.Firca("kirmizi"), TextWrapping = TextWrapping.Wrap };
         var pencere = new Window
         {
@@ -187,11 +200,12 @@ public static class Gezgin
                 if (id == null ? yeni.Length == 0 : yeni == ilk) continue;
                 veri[s.Ad] = Donustur(yeni, s.Tur);
             }
+            var kalemler = kalemOku?.Invoke();
             void Goster(string tur, string mesaj) { if (tur == "hata") hataYazi.Text = mesaj; }
             app.Bildirildi += Goster;
             try
             {
-                if (KayitIslemleri.Dene(app, () => sonuc = app.Kaydet(tablo, veri, id))) pencere.DialogResult = true;
+                if (KayitIslemleri.Dene(app, () => sonuc = app.Kaydet(tablo, veri, id, kalemler))) pencere.DialogResult = true;
             }
             finally { app.Bildirildi -= Goster; }
         });
@@ -204,15 +218,78 @@ public static class Gezgin
         var kok = new DockPanel();
         kok.Children.Add(alt);
         kok.Children.Add(hataYazi);
-        kok.Children.Add(new ScrollViewer { Content = Ui.Form([.. form]), Padding = new Thickness(12) });
+        kok.Children.Add(new ScrollViewer { Content = icerik, Padding = new Thickness(12) });
         pencere.Content = kok;
         return pencere.ShowDialog() == true ? sonuc : null;
     }
 
-    /// <summary>Dialog text to a value of the column's SQL type: numbers as decimal/long (comma or dot), empty as null, the rest as text.</summary>
+    /// <summary>
+    /// The line items of the row (none for a new one) as an editable grid: one column per writable item column but
+    /// the parent's id (option columns as choices), rows added and removed. Oku gives the rows to save, converted like
+    /// the header fields (stored rows with their id, new rows with their filled cells), or null when untouched.
+    /// </summary>
+    private static (UIElement Gorunum, Func<List<Kayit>?> Oku) KalemIzgarasi(Uygulama app, string tablo, string kalem, long? id)
+    {
+        var sutunlar = Sutunlar(app, kalem).Where(s => Yazilir(s) && s.Ad != tablo + "_id").ToList();
+        var veri = new DataTable();
+        veri.Columns.Add("id");
+        foreach (var s in sutunlar) veri.Columns.Add(s.Ad);
+        if (id != null)
+            foreach (var k in app.Kalemler(tablo, id.Value))
+                veri.Rows.Add([k.Id.ToString(Inv), .. sutunlar.Select(s => Metin(k[s.Ad], null))]);
+        bool dokunuldu = false;
+        veri.RowChanged += (_, _) => dokunuldu = true;
+        veri.RowDeleted += (_, _) => dokunuldu = true;
+
+        var izgara = new DataGrid
+        {
+            ItemsSource = veri.DefaultView, AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = true,
+            SelectionMode = DataGridSelectionMode.Single, MinHeight = 120, MaxHeight = 260,
+        };
+        foreach (var s in sutunlar)
+            izgara.Columns.Add(s.Secenekler == null
+                ? new DataGridTextColumn { Header = s.Ad, Binding = new Binding(s.Ad) }
+                : new DataGridComboBoxColumn
+                {
+                    Header = s.Ad, SelectedValueBinding = new Binding(s.Ad),
+                    SelectedValuePath = nameof(SecimOgesi.Deger), DisplayMemberPath = nameof(SecimOgesi.Etiket),
+                    ItemsSource = new[] { new SecimOgesi("", "—") }.Concat(s.Secenekler.Select(kv => new SecimOgesi(kv.Key, kv.Value))).ToList(),
+                });
+        var ekle = Ui.Buton("Satır ekle", "ikincil", null, () => veri.Rows.Add(veri.NewRow()));
+        var sil = Ui.Buton("Seçili satırı sil", "hayalet", null, () => { if (izgara.SelectedItem is DataRowView r) { r.Row.Delete(); dokunuldu = true; } });
+
+        List<Kayit>? Oku()
+        {
+            izgara.CommitEdit(DataGridEditingUnit.Row, true);
+            if (!dokunuldu) return null;
+            var liste = new List<Kayit>();
+            foreach (DataRow r in veri.Rows)
+            {
+                if (r.RowState == DataRowState.Deleted) continue;
+                var k = new Kayit();
+                bool kayitli = r["id"] is string kid && kid.Length > 0;
+                if (kayitli) k["id"] = Cevir.Tam(r["id"]);
+                foreach (var s in sutunlar)
+                {
+                    var yeni = (r[s.Ad] as string ?? "").Trim();
+                    if (kayitli || yeni.Length > 0) k[s.Ad] = Donustur(yeni, s.Tur);
+                }
+                liste.Add(k);
+            }
+            return liste;
+        }
+        return (Ui.Dikey(8, izgara, Ui.Yatay(8, ekle, sil)), Oku);
+    }
+
+    /// <summary>
+    /// Dialog text to a value of the column's SQL type: numbers as decimal/long (comma or dot), dates read as
+    /// yyyy-MM-dd or dd.MM.yyyy (with a time for date-times), empty as null, the rest as text.
+    /// </summary>
     private static object? Donustur(string metin, string tur)
     {
         if (metin.Length == 0) return null;
+        if (tur is "date" or "datetime" or "timestamp" && Cevir.Tarih(metin) is { } t)
+            return t.ToString(tur == "date" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv);
         bool tamSayi = tur is "tinyint" or "smallint" or "mediumint" or "int" or "bigint";
         bool ondalik = tur is "decimal" or "double" or "float";
         if ((tamSayi || ondalik) && Cevir.SayisalMi(metin))

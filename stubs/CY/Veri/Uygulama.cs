@@ -278,6 +278,29 @@ public class Uygulama
         return "pbkdf2-sha256$" + tekrar + "$" + Convert.ToBase64String(tuz) + "$" + Convert.ToBase64String(ozet);
     }
 
+    /// <summary>Whether the password matches a hash in the format ParolaOzeti writes.</summary>
+    public static bool ParolaDogru(string parola, string? kayitli)
+    {
+        var p = (kayitli ?? "").Split('$');
+        if (p.Length != 4 || p[0] != "pbkdf2-sha256" || !int.TryParse(p[1], out var tekrar) || tekrar <= 0) return false;
+        try
+        {
+            var beklenen = Convert.FromBase64String(p[3]);
+            var ozet = Rfc2898DeriveBytes.Pbkdf2(parola, Convert.FromBase64String(p[2]), tekrar, HashAlgorithmName.SHA256, beklenen.Length);
+            return CryptographicOperations.FixedTimeEquals(ozet, beklenen);
+        }
+        catch (FormatException) { return false; }
+    }
+
+    /// <summary>Signs in the active user with this e-mail when the password is right; else Hata, and the session stays.</summary>
+    public Kayit GirisYap(string eposta, string parola)
+    {
+        var k = Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `eposta` = ? AND `aktif` = 1", eposta.Trim());
+        if (k == null || !ParolaDogru(parola, k.MetinVeyaNull("parola_hash"))) throw new Hata("E-posta veya parola hatalı.");
+        Kimlik.OturumAc(k);
+        return k;
+    }
+
     /// <summary>Writes the audit log (islem_kaydi) under the signed-in user.</summary>
     public void KayitEkle(string islem, string tablo, long id, string aciklama)
         => Db.Sorgu("INSERT INTO `islem_kaydi` (`kullanici_id`, `islem`, `tablo`, `kayit_id`, `aciklama`) VALUES (?, ?, ?, ?, ?)",

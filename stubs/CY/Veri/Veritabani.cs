@@ -202,6 +202,7 @@ public class Veritabani : IDisposable
     {
         string Bul(string desen) => Regex.Match(h.Message, desen) is { Success: true } m ? m.Groups[1].Value : "";
         var kolon = Bul(@"[Cc]olumn '([^']+)'");
+        if (kolon.Length == 0) kolon = Bul(@"[Cc]olumn (?:`[^`]*`\.)*`([^`]+)`");
         if (kolon.Length == 0) kolon = Bul(@"for key '(?:[^'.]*\.)?([^']+)'");
         if (kolon.Length == 0) kolon = Bul(@"FOREIGN KEY \(`([^`]+)`\)");
         if (kolon.Length == 0) kolon = Bul(@"CONSTRAINT `([^`]+)`");
