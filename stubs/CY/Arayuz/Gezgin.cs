@@ -201,13 +201,7 @@ public static class Gezgin
                 veri[s.Ad] = Donustur(yeni, s.Tur);
             }
             var kalemler = kalemOku?.Invoke();
-            void Goster(string tur, string mesaj) { if (tur == "hata") hataYazi.Text = mesaj; }
-            app.Bildirildi += Goster;
-            try
-            {
-                if (KayitIslemleri.Dene(app, () => sonuc = app.Kaydet(tablo, veri, id, kalemler))) pencere.DialogResult = true;
-            }
-            finally { app.Bildirildi -= Goster; }
+            if (KayitIslemleri.Dene(app, hataYazi, () => sonuc = app.Kaydet(tablo, veri, id, kalemler))) pencere.DialogResult = true;
         });
         var vazgec = Ui.Buton("Vazgeç", "hayalet", null, () => pencere.DialogResult = false);
         var alt = Ui.Yatay(8, tamam, vazgec);

@@ -2,6 +2,7 @@
 // to the open views, opening links and asking yes/no questions.
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Controls;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -29,6 +30,15 @@ public static class KayitIslemleri
             app.Bildir("hata", h.Message);
         }
         return false;
+    }
+
+    /// <summary>Dene for a dialog: the error shows in the dialog's own text (hataYazi) instead of the main window.</summary>
+    internal static bool Dene(Uygulama app, TextBlock hataYazi, Action islem)
+    {
+        void Goster(string tur, string mesaj) { if (tur == "hata") hataYazi.Text = mesaj; }
+        app.Bildirildi += Goster;
+        try { return Dene(app, islem); }
+        finally { app.Bildirildi -= Goster; }
     }
 
     /// <summary>Tells the open views that rows of the table changed.</summary>
