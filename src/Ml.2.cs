@@ -60,7 +60,7 @@ public static partial class Ml {
             if (parti == null) { continue; }
             var sut = new List<SutIz>(); var girdi = new List<GirdiIz>();
             foreach (var t in app.Db.Satirlar("SELECT * FROM `uretim_tuketim` WHERE `uretim_partisi_id` = ? ORDER BY `id`", pid)) {
-                if (t.Metin("kaynak") == "sut") {
+                if (t.Metin("kaynak") != "girdi") {
                     var k = Satir(app, "sut_kabul", t["sut_kabul_id"]);
                     // Each milk intake carries its line records, so the backward trace reaches
                     // individual producers.

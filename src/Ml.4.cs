@@ -446,7 +446,7 @@ public static partial class Ml
         var h = new Kaynaklar();
         foreach (var r in app.Db.Satirlar("SELECT `kaynak`, `sut_kabul_id`, `girdi_lot_id` FROM `uretim_tuketim` WHERE `uretim_partisi_id` = ?", id))
         {
-            if (r.Metin("kaynak") == "sut" && !Cevir.Bos(r["sut_kabul_id"])) h.Sut.Add(r.Tam("sut_kabul_id"));
+            if (r.Metin("kaynak") != "girdi" && !Cevir.Bos(r["sut_kabul_id"])) h.Sut.Add(r.Tam("sut_kabul_id"));
             else if (r.Metin("kaynak") == "girdi" && !Cevir.Bos(r["girdi_lot_id"])) h.Girdi.Add(r.Tam("girdi_lot_id"));
         }
         return h;

@@ -29,7 +29,7 @@ public static partial class Ml
             {
                 // The key format must stay the same as the one built in the loop ("sut:" or
                 // "girdi:" followed by the id), or returned quantities will never be found.
-                var ek = o.Metin("kaynak") == "sut" ? "sut:" + o.Tam("sut_kabul_id").ToString(Inv) : "girdi:" + o.Tam("girdi_lot_id").ToString(Inv);
+                var ek = o.Metin("kaynak") == "girdi" ? "girdi:" + o.Tam("girdi_lot_id").ToString(Inv) : "sut:" + o.Tam("sut_kabul_id").ToString(Inv);
                 geriAlinan[ek] = geriAlinan.GetValueOrDefault(ek) + o.Ondalik("miktar");
             }
         }
@@ -284,7 +284,7 @@ public static partial class Ml
                 var lot = Satir(app, "sut_kabul", o["sut_kabul_id"]);
                 decimal birim = lot?.Ondalik("ort_birim_fiyat") ?? 0;
                 app.Db.Guncelle("uretim_tuketim",
-                    new Kayit { ["girdi_lot_id"] = null, ["birim"] = "L", ["birim_maliyet"] = birim, ["tutar"] = Yuvarla(miktar * birim, 2) },
+                    new Kayit { ["kaynak"] = "sut", ["girdi_lot_id"] = null, ["birim"] = "L", ["birim_maliyet"] = birim, ["tutar"] = Yuvarla(miktar * birim, 2) },
                     o.Id);
                 sutLotlar.Add(o.Tam("sut_kabul_id"));
             }

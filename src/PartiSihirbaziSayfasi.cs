@@ -57,6 +57,7 @@ public static class PartiSihirbaziSayfasi
 
         // Süt: tank bazında düzenlenebilir çekim
         var girdiSecenekleri = app.Db.Satirlar("SELECT * FROM `girdi_lot` WHERE `durum` = 'kullanimda' AND `kalan_miktar` > 0 ORDER BY CASE WHEN `skt` IS NULL THEN 1 ELSE 0 END, `skt`, `id`")
+            .Where(g => Cevir.Bos(g["skt"]) || string.CompareOrdinal(Ml.Gun(g["skt"]), tarih) >= 0)
             .Select(g => new SecimOgesi(g.Id.ToString(Inv), g.Metin("girdi_adi") + " · " + (g.Metin("tedarikci_lot_no") is { Length: > 0 } tl ? tl : g.Metin("lot_kayit_no")) + " · kalan " + Tr.SayiKisa(g["kalan_miktar"]) + " " + g.Metin("birim") + (Cevir.Bos(g["skt"]) ? "" : " · SKT " + Tr.TarihBicim(g["skt"])))).ToList();
         var tankGirdileri = new Dictionary<long, SayiAlani>();
         var tankSatirlari = new List<object[]>();
@@ -98,8 +99,8 @@ public static class PartiSihirbaziSayfasi
             girdiSatirlari.Add(new GirdiSatiri(sec, mik));
             pkSatirlari.Add(new object[]{ o.Ad, Tr.SayiKisa(o.Miktar) + " " + o.Birim, sec, mik });
         }
-        // The two extra rows choose from every in-use lot with stock left, not only lots from the
-        // recipe, so any ingredient can be added.
+        // The two extra rows choose from every in-use, unexpired lot with stock left, not only lots
+        // from the recipe, so any ingredient can be added.
         for (int i = 0; i < 2; i++) // ek girdi satırları
         {
             var sec = Ui.Secim(null, girdiSecenekleri, null, "Girdi lotu seçin…", false); sec.MinWidth = 260;

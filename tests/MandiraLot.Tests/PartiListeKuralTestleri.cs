@@ -71,6 +71,15 @@ public sealed class PartiListeKuralTestleri(DemoVeritabani db)
             Assert.Equal("kapandi", t.Metin("durum"));
             Assert.Equal(300m, t.Ondalik("kullanilan_litre"));
             Assert.Throws<Hata>(() => app.Kaydet("uretim_partisi", new Kayit(), pid, Sut(tank, 301)));
+
+            // Kaynağı boş satır süt sayılır: süt olarak yazılır, tankı çeker ve düzenlemede çekişi geri sayılır.
+            app.Kaydet("uretim_partisi", new Kayit(), pid, [new Kayit { ["sut_kabul_id"] = tank, ["miktar"] = 300 }]);
+            Assert.Equal("sut", app.Db.Deger("SELECT kaynak FROM uretim_tuketim WHERE uretim_partisi_id = ?", pid));
+            Assert.Equal(0m, Oku(app, "sut_kabul", tank).Ondalik("kalan_litre"));
+            app.Db.Sorgu("UPDATE uretim_tuketim SET kaynak = NULL WHERE uretim_partisi_id = ?", pid);
+            Assert.Equal([tank], Ml.PartiKaynaklari(app, pid).Sut);
+            Assert.Equal(tank, Assert.Single(Ml.IzleGeri(app, [pid])[0].Sut).Tank.Id);
+            app.Kaydet("uretim_partisi", new Kayit(), pid);
         });
     }
 
