@@ -238,7 +238,7 @@ namespace MandiraLot
                     " · planlanan " + CY.Veri.Tr.TarihBicim(p["planlanan_bitis"])));
                 if (kilitli)
                 {
-                    yig.Children.Add(Ui.Ipucu((!Cevir.Bos(urun["cig_sutten"]) ? "Çiğ süt peyniri: 60 gün kilidi (aşılamaz), " : "Minimum süre kilidi, ") +
+                    yig.Children.Add(Ui.Ipucu((urun.Bool("cig_sutten") ? "Çiğ süt peyniri: 60 gün kilidi (aşılamaz), " : "Minimum süre kilidi, ") +
                         Ml.GunFark(Ml.Bugun(), p["min_bitis"]) + " gün kaldı."));
                 }
                 else
