@@ -1,8 +1,0 @@
-using CY.Veri;
-using static CY.Veri.Sorgu;
-
-namespace MandiraLot;
-
-public static partial class Ml
-{
-}
