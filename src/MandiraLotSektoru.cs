@@ -160,8 +160,8 @@ public sealed class MandiraLotSektoru : ArayuzSektoru
         if (acikTank != null)
             yield return new EkranSenaryosu("sayfa-hizli-sut-kabul-tank", "s:hizli-sut-kabul", new { vardiya = acikTank.Metin("vardiya"), toplama = acikTank.Metin("toplama"), tur = acikTank.Metin("hayvan_turu"), id = acikTank.Id });
         // ===== Parti sihirbazı ürün önerisi =====
-        var ozuUrun = app.Db.DegerTam("SELECT `id` FROM `urun` WHERE `kod` = 'BP17' LIMIT 1", []);
-        if (ozuUrun != 0) yield return new EkranSenaryosu("sayfa-parti-sihirbazi-oneri", "s:parti-sihirbazi", new { urun = ozuUrun, litre = "900", tarih = Tr.Bugun() });
+        var urunId = app.Db.DegerTam("SELECT `id` FROM `urun` WHERE `kod` = 'BP17' LIMIT 1", []);
+        if (urunId != 0) yield return new EkranSenaryosu("sayfa-parti-sihirbazi-oneri", "s:parti-sihirbazi", new { urun = urunId, litre = "900", tarih = Tr.Bugun() });
         // ===== Lot izleme =====
         var izlemeLot = app.Db.DegerTam("SELECT l.`id` FROM `mamul_lot` l WHERE EXISTS (SELECT 1 FROM `sevkiyat_kalem` k WHERE k.`mamul_lot_id` = l.`id`) ORDER BY l.`id` LIMIT 1", []);
         if (izlemeLot != 0) yield return new EkranSenaryosu("sayfa-lot-izleme-mamul", "s:lot-izleme", new { tur = "mamul", id = izlemeLot });

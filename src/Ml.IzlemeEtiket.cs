@@ -90,17 +90,17 @@ public static partial class Ml {
         // An empty list would produce "IN ()", which is invalid SQL, so it returns empty results
         // early.
         if (partiler.Count == 0) { return new IleriIz(lotlar, sevk, musteriler); }
-        var ost = string.Join(",", partiler.Select(_ => "?"));
+        var partiYerTutucu = string.Join(",", partiler.Select(_ => "?"));
         // The placeholder count matches the parti list one to one, and the values are passed as
         // parameters rather than spliced into the SQL.
-        foreach (var l in app.Db.Satirlar("SELECT * FROM `mamul_lot` WHERE `parti_id` IN (" + ost + ") ORDER BY `paketleme_tarihi`, `id`", [.. partiler.Cast<object>()])) {
+        foreach (var l in app.Db.Satirlar("SELECT * FROM `mamul_lot` WHERE `parti_id` IN (" + partiYerTutucu + ") ORDER BY `paketleme_tarihi`, `id`", [.. partiler.Cast<object>()])) {
             lotlar[l.Id] = l;
         }
         // Shipments are looked up only when at least one finished-goods lot exists, for the same
         // empty-IN reason.
         if (lotlar.Count > 0) {
-            var ost2 = string.Join(",", lotlar.Keys.Select(_ => "?"));
-            foreach (var s in app.Db.Satirlar("SELECT k.*, s.`belge_no`, s.`tarih` AS s_tarih, s.`belge_turu`, s.`musteri_id` FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`mamul_lot_id` IN (" + ost2 + ") ORDER BY s.`tarih`, k.`id`", [.. lotlar.Keys.Cast<object>()])) {
+            var lotYerTutucu = string.Join(",", lotlar.Keys.Select(_ => "?"));
+            foreach (var s in app.Db.Satirlar("SELECT k.*, s.`belge_no`, s.`tarih` AS s_tarih, s.`belge_turu`, s.`musteri_id` FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`mamul_lot_id` IN (" + lotYerTutucu + ") ORDER BY s.`tarih`, k.`id`", [.. lotlar.Keys.Cast<object>()])) {
                 sevk.Add(s);
                 // Only sale and return documents with a customer count toward affected customers.
                 // Other document types still appear in the shipment list.
@@ -180,8 +180,8 @@ public static partial class Ml {
         }
         var yaziY = (yukseklik + 11).ToString(Inv);
         var yazi = "<text x=\"2\" y=\"" + yaziY + "\">" + d[0] + "</text>" +
-            "<text x=\"" + 33.ToString(Inv) + "\" y=\"" + yaziY + "\" text-anchor=\"middle\">" + d[1..7] + "</text>" +
-            "<text x=\"" + 79.ToString(Inv) + "\" y=\"" + yaziY + "\" text-anchor=\"middle\">" + d[7..] + "</text>";
+            "<text x=\"33\" y=\"" + yaziY + "\" text-anchor=\"middle\">" + d[1..7] + "</text>" +
+            "<text x=\"79\" y=\"" + yaziY + "\" text-anchor=\"middle\">" + d[7..] + "</text>";
         var svgYukseklik = (yukseklik + 13).ToString(Inv);
         return "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"113\" height=\"" + svgYukseklik + "\" viewBox=\"0 0 113 " + svgYukseklik + "\">" +
             "<rect x=\"0\" y=\"0\" width=\"113\" height=\"" + svgYukseklik + "\" fill=\"#fff\"/><g fill=\"#000\">" + siyah + "</g>" +
@@ -237,16 +237,16 @@ public static partial class Ml {
             // Only rejected intakes contribute a difference here: their total minus processed and
             // raw-sold litres. For example, 500 − 0 − 0 gives 500. Every other status contributes
             // zero.
-            var kayip = durum == "ret" ? toplam - isl - cig : 0m;
+            var imha = durum == "ret" ? toplam - isl - cig : 0m;
             // Remaining litres count only while an intake is still open. Closed and rejected
             // intakes add zero, so the same litres are never counted twice.
             var kalan = durum == "acik" ? k.Ondalik("kalan_litre") : 0m;
-            var imha = durum == "kapandi" ? k.Ondalik("kayip_litre") : 0m;
-            var iade = k.Ondalik("ret_litre");
+            var kayip = durum == "kapandi" ? k.Ondalik("kayip_litre") : 0m;
+            var ret = k.Ondalik("ret_litre");
             // The period total and the day bucket get identical values, so the day figures always
             // add up to the period figure.
-            d.Ekle(toplam, isl, cig, kayip, kalan, imha, iade);
-            g.Ekle(toplam, isl, cig, kayip, kalan, imha, iade);
+            d.Ekle(toplam, isl, cig, imha, kalan, kayip, ret);
+            g.Ekle(toplam, isl, cig, imha, kalan, kayip, ret);
         }
         // Fark is what the period's accepted milk leaves unexplained after processed, raw-sold,
         // Imha and still-open litres. For example, 1000 accepted, 800 processed, 100 raw-sold, 50
@@ -273,7 +273,7 @@ public static partial class Ml {
         var kdv = !k["kdv_orani"].NullVeyaBos() ? k.Ondalik("kdv_orani") : lot?.Ondalik("kdv_orani") ?? 0m;
         var iskonto = k.Ondalik("iskonto");
         // The priced quantity is the piece count when the unit is "adet", otherwise kg.
-        var matrah = birim == "adet" ? (decimal)adet : kg;
+        var matrah = birim == "adet" ? adet : kg;
         // Sample and disposal lines carry no value, so net and VAT become 0 too.
         var ara = (tur == "numune" || tur == "imha") ? 0m : matrah * fiyat;
         // The discount is a percentage applied before VAT. For example, 100 at 10 gives 90.00, and

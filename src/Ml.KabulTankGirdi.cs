@@ -4,13 +4,13 @@ using CY.Veri;
 namespace MandiraLot;
 
 /// <summary>
-/// Mandıra lot modülü mantığı (spec md-sut-lot.md §3-§9) — UI üretmez; formlar çağırır.
+/// Mandıra lot modülü mantığı — UI üretmez; formlar çağırır.
 /// </summary>
 public static partial class Ml
 {
-    // ============================================================ Süt kabul (§3, §8)
+    // ============================================================ Süt kabul
 
-    /// <summary>Süt kabulü kaydedilmeden önce: tank lot no, hesaplanan alanlar ve kalem denetimleri (§3, §8).</summary>
+    /// <summary>Süt kabulü kaydedilmeden önce: tank lot no, hesaplanan alanlar ve kalem denetimleri.</summary>
     public static Kayit KabulOnce(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
         // The date defaults to today before it is used to build the lot number.
@@ -21,7 +21,7 @@ public static partial class Ml
 
         if (eski is not null)
         {
-            // Tank lot no yalnız tarih/vardiya/toplama/tür değiştiyse yeniden üretilir (§3)
+            // Tank lot no yalnız tarih/vardiya/toplama/tür değiştiyse yeniden üretilir
             var degistiAnahtar = new[] { "tarih", "vardiya", "toplama", "hayvan_turu" }
                 .Any(alan => Cevir.Metin(eski[alan]) != Cevir.Metin(k[alan]));
             // A lot already used in production may still change its shift or collection, and so
@@ -39,7 +39,7 @@ public static partial class Ml
             k["tank_lot_no"] = TankLotNo(app, k.Metin("tarih"), k.MetinVeyaNull("vardiya") ?? "sabah", k.MetinVeyaNull("toplama") ?? "kapi", k.MetinVeyaNull("hayvan_turu") ?? "inek");
         }
 
-        // Hesaplanan alanlara istemcinin gönderdiği değer yok sayılır (D4)
+        // Hesaplanan alanlara istemcinin gönderdiği değer yok sayılır
         foreach (var h in KabulHesaplananlar)
             k[h] = eski?[h] ?? 0;
 
@@ -60,7 +60,7 @@ public static partial class Ml
                 if (!Cevir.Bos(ke["id"]))
                     yeniKalemler[ke.Tam("id")] = ke;
 
-            // Hakedişe alınmış kalem silinemez ve değiştirilemez (§8)
+            // Hakedişe alınmış kalem silinemez ve değiştirilemez
             foreach (var (keId, eskiKY) in eskiKalemler)
             {
                 if (Cevir.Bos(eskiKY["hakedis_id"])) continue;
@@ -77,7 +77,7 @@ public static partial class Ml
                 if (!ayni) throw new Hata($"Bu tank lotundaki süt kalemleri {h.Metin("no")} hakedişine girdi; değişiklik için önce hakedişi iptal edin (taslaksa silin).");
             }
 
-            // Yeni ya da üreticisi değişen kalemler denetlenir (§3/D1): blokeli/askıda/pasif üreticiden süt kabul edilmez
+            // Yeni ya da üreticisi değişen kalemler denetlenir: blokeli/askıda/pasif üreticiden süt kabul edilmez
             for (int i = 0; i < kalemler.Count; i++)
             {
                 var ke = kalemler[i];
@@ -101,7 +101,7 @@ public static partial class Ml
             }
         }
 
-        // Pozitif antibiyotik → tank lotu reddedilir (karar 3)
+        // Pozitif antibiyotik → tank lotu reddedilir
         if (k.Metin("tank_antibiyotik") == "pozitif")
             k["durum"] = "ret";
         // Manuel kapanış: sayım girilmezse varsayılan 0
@@ -119,7 +119,7 @@ public static partial class Ml
         var eskiKalemIdleri = Bellek<List<long>>(bellekAnahtar, null);
         if (kalemler is not null)
         {
-            // Yeni eklenen kalemlerin hakediş bağı istemciden alınmaz (§8)
+            // Yeni eklenen kalemlerin hakediş bağı istemciden alınmaz
             string emir = eskiKalemIdleri is not null && eskiKalemIdleri.Count > 0 ? " AND `id` NOT IN (" + string.Join(",", eskiKalemIdleri.Select(x => x.ToString(Inv))) + ")" : string.Empty;
             // Only rows whose ids were not in the old list lose their hakediş link. When there
             // were no old items, every item of the lot is cleared.
@@ -129,7 +129,7 @@ public static partial class Ml
         // The parked list is reset to empty so a later save cannot reuse stale ids.
         Bellek<List<long>>(bellekAnahtar, new List<long>());
         TankYenile(app, k.Id);
-        // Partilere çekilen süt kabul edilenden fazla kalırsa kayıt reddedilir (§3)
+        // Partilere çekilen süt kabul edilenden fazla kalırsa kayıt reddedilir
         var sonHali = Satir(app, "sut_kabul", k.Id);
         // The 0.5 L tolerance absorbs rounding to one decimal. This throws only after TankYenile
         // has already written the recalculated figures.
@@ -137,7 +137,7 @@ public static partial class Ml
             throw new Hata($"Bu tank lotundan partilere {L(sonHali["kullanilan_litre"], 1)} L süt çekildi; kabul edilen süt bunun altına düşürülemez.");
     }
 
-    /// <summary>Üretimde kullanılmış ya da hakedişe girmiş tank lotu silinmez (§3, izlenebilirlik). Kalemler silinir, üreticilerin antibiyotik sayacı yeniden hesaplanır.</summary>
+    /// <summary>Üretimde kullanılmış ya da hakedişe girmiş tank lotu silinmez (izlenebilirlik). Kalemler silinir, üreticilerin antibiyotik sayacı yeniden hesaplanır.</summary>
     public static void KabulSilOnce(Kayit k, Uygulama app)
     {
         long id = k.Id;
@@ -175,7 +175,7 @@ public static partial class Ml
 
             string durum = kl.Metin("kabul_durumu") is { Length: > 0 } kd ? kd : "kabul";
             string? neden = kl.Metin("ret_nedeni") is { Length: > 0 } rn ? rn : null;
-            // Pozitif antibiyotik kalemi → ret (karar 3); limit dışı → şartlı kabul (karar 2). Ret tutar/litre toplamına girmez (D6).
+            // Pozitif antibiyotik kalemi → ret; limit dışı → şartlı kabul. Ret tutar/litre toplamına girmez.
             if (kl.Metin("antibiyotik") == "pozitif") { durum = "ret"; neden = "antibiyotik"; }
             else if (durum == "kabul" && LimitDisi(app, kl).Count > 0) durum = "sartli";
             // A rejected item always carries a reason. Any other status always has its reason
@@ -210,7 +210,7 @@ public static partial class Ml
         decimal cig = t.Ondalik("cig_satis_litre");
         decimal kalan = Yuvarla(toplam - kullanilan - cig, 1);
 
-        // Durum: pozitif → ret (karar 3); kalan sıfıra inince otomatik kapanır (karar 4); kapanışta sayım farkı kayıp sayılır
+        // Durum: pozitif → ret; kalan sıfıra inince otomatik kapanır; kapanışta sayım farkı kayıp sayılır
         string tankDurum = t.Metin("durum") is { Length: > 0 } td ? td : "acik";
         object? kapanisSayim = t["kapanis_sayim_litre"];
         if (t.Metin("tank_antibiyotik") == "pozitif") tankDurum = "ret";
@@ -237,7 +237,7 @@ public static partial class Ml
             UreticiAntibiyotik(app, u);
     }
 
-    /// <summary>Üreticinin son 90 günde pozitif çıkan teslimat sayısı (§5); eşiğe ulaşınca blokaj. Blokaj kaldırıldıysa yalnız sonraki teslimler sayılır.</summary>
+    /// <summary>Üreticinin son 90 günde pozitif çıkan teslimat sayısı; eşiğe ulaşınca blokaj. Blokaj kaldırıldıysa yalnız sonraki teslimler sayılır.</summary>
     public static void UreticiAntibiyotik(Uygulama app, long uid)
     {
         var u = Satir(app, "uretici", uid);
@@ -281,7 +281,7 @@ public static partial class Ml
     public static decimal UreticiBakiye(Uygulama app, long uid)
         => Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`alacak`),0) - COALESCE(SUM(`borc`),0) FROM `cari_hareket` WHERE `uretici_id` = ?", uid), 2);
 
-    /// <summary>Müşteri cari bakiyesi: borç - alacak (§9); <paramref name="haricSevk"/>: düzenlenen sevkiyatın hareketleri hariç tutulur</summary>
+    /// <summary>Müşteri cari bakiyesi: borç - alacak; <paramref name="haricSevk"/>: düzenlenen sevkiyatın hareketleri hariç tutulur</summary>
     public static decimal MusteriBakiye(Uygulama app, long mid, long? haricSevk = null)
     {
         string sql = "SELECT COALESCE(SUM(`borc`),0) - COALESCE(SUM(`alacak`),0) FROM `cari_hareket` WHERE `musteri_id` = ?";
@@ -306,7 +306,7 @@ public static partial class Ml
         return $"Sayın {ad}, {tarih} {vardiya} teslimatınız: {litre} L{yag}{protein}{shs} — {durum}. {app.Ayar("firma_adi", string.Empty)}";
     }
 
-    // ============================================================ Girdi lotları (§4)
+    // ============================================================ Girdi lotları
 
     public static decimal GirdiKullanilan(Uygulama app, long id)
         => app.Db.DegerOndalik("SELECT COALESCE(SUM(`miktar`),0) FROM `uretim_tuketim` WHERE `kaynak` = 'girdi' AND `girdi_lot_id` = ?", id)
@@ -335,7 +335,7 @@ public static partial class Ml
             throw new Hata("Bu girdi lotu üretimde ya da paketlemede kullanıldı; silinemez (izlenebilirlik). Durumunu \"Tükendi\" ya da \"İmha\" yapın.");
     }
 
-    /// <summary>Girdi lotunun kullanılan/kalan miktarı üretim ve paketlemeden yeniden türetilir (§4).</summary>
+    /// <summary>Girdi lotunun kullanılan/kalan miktarı üretim ve paketlemeden yeniden türetilir.</summary>
     public static void GirdiYenile(Uygulama app, long id)
     {
         var g = Satir(app, "girdi_lot", id);
@@ -348,14 +348,14 @@ public static partial class Ml
         app.Db.Guncelle("girdi_lot", new Kayit { ["kullanilan"] = Yuvarla(kul, 3), ["kalan_miktar"] = kalan, ["durum"] = durum }, id);
     }
 
-    /// <summary>FEFO önerisi: aynı türden, verilen tarihte SKT'si geçmemiş ve kalanı olan girdi lotları, en yakın SKT önce (§4).</summary>
+    /// <summary>FEFO önerisi: aynı türden, verilen tarihte SKT'si geçmemiş ve kalanı olan girdi lotları, en yakın SKT önce.</summary>
     public static List<Kayit> FefoGirdi(Uygulama app, string tur, string tarih)
         => app.Db.Satirlar("SELECT * FROM `girdi_lot` WHERE `tur` = ? AND `durum` = 'kullanimda' AND `kalan_miktar` > 0 AND (`skt` IS NULL OR `skt` >= ?) " +
                            "ORDER BY CASE WHEN `skt` IS NULL THEN 1 ELSE 0 END, `skt` ASC, `id` ASC", tur, Gun(tarih));
 
-    // ============================================================ Üretim partisi (§6)
+    // ============================================================ Üretim partisi
 
-    /// <summary>Ürünün uygulanan asgari olgunlaşma süresi: çiğ sütten üretiliyorsa en az <see cref="CigSutGun"/> gün (§4).</summary>
+    /// <summary>Ürünün uygulanan asgari olgunlaşma süresi: çiğ sütten üretiliyorsa en az <see cref="CigSutGun"/> gün.</summary>
     public static int MinGun(Kayit urun)
     {
         int min = (int)urun.Tam("min_olgunlasma_gun");
@@ -372,7 +372,7 @@ public static partial class Ml
         return sonuc;
     }
 
-    /// <summary>Ürünün süt türü payları; karışımsa toplamı 100 (§2).</summary>
+    /// <summary>Ürünün süt türü payları; karışımsa toplamı 100.</summary>
     public static Dictionary<string, decimal> UrunPaylari(Kayit urun)
     {
         string tur = urun.MetinVeyaNull("sut_turu") ?? "inek";
@@ -396,7 +396,7 @@ public static partial class Ml
                 adaylar[t.Id] = t;
         var secim = new Dictionary<long, decimal>();
         decimal toplamPay = pay.Values.Sum();
-        // Payments are scaled by their sum, so shares need not total 100. An all-zero sum is
+        // Shares are scaled by their sum, so they need not total 100. An all-zero sum is
         // treated as 100.
         if (toplamPay == 0) toplamPay = 100;
         foreach (var (tur, yuzde) in pay)
@@ -419,13 +419,13 @@ public static partial class Ml
         return new TankOneri(adaylar, secim);
     }
 
-    /// <summary>Reçetedeki yüzdelere göre girdi miktarı ve FEFO lot önerisi (D5).</summary>
+    /// <summary>Reçetedeki yüzdelere göre girdi miktarı ve FEFO lot önerisi.</summary>
     public static List<GirdiOneri> GirdiOnerisi(Uygulama app, Kayit urun, decimal litre, string tarih)
     {
         var sonuc = new List<GirdiOneri>();
-        foreach (var (ude, tur, ad, unite) in Recete)
+        foreach (var (alan, tur, birim, ad) in Recete)
         {
-            decimal oran = urun.Ondalik(ude);
+            decimal oran = urun.Ondalik(alan);
             if (oran <= 0) continue;
             // Example: a 2 percent recipe share on 500 L gives 10.000.
             decimal miktar = Yuvarla(oran * litre / 100, 3);
@@ -435,7 +435,7 @@ public static partial class Ml
             // when there are no lots.
             long? oneri = adaylar.FirstOrDefault(x => x.Ondalik("kalan_miktar") >= miktar)?.Id
                          ?? (adaylar.Count > 0 ? adaylar[0].Id : (long?)null);
-            sonuc.Add(new GirdiOneri(ude, tur, ad, unite, miktar, adaylar, oneri));
+            sonuc.Add(new GirdiOneri(alan, tur, birim, ad, miktar, adaylar, oneri));
         }
         return sonuc;
     }

@@ -47,44 +47,43 @@ namespace MandiraLot
                 else if (durum == "tukendi" && kalanAdet > 0) m["durum"] = "satista";
                 return m;
             }
-            Kayit part1 = Satir(app, "uretim_partisi", m["parti_id"]) ?? throw new Hata("Paketlenecek üretim partisini seçin.");
-            Kayit urun = Satir(app, "urun", part1["urun_id"]) ?? throw new Hata("Paketlenecek üretim partisini seçin.");
+            Kayit parti = Satir(app, "uretim_partisi", m["parti_id"]) ?? throw new Hata("Paketlenecek üretim partisini seçin.");
+            Kayit urun = Satir(app, "urun", parti["urun_id"]) ?? throw new Hata("Paketlenecek üretim partisini seçin.");
             // Rejected, destroyed and in-production batches cannot be packed. Any other batch
             // status is allowed through.
-            if (part1.Metin("durum") is "uygunsuz" or "imha" or "uretimde")
-                throw new Hata($"{part1.Metin("parti_no")} partisi \"{part1.Metin("durum") switch { "uygunsuz" => "uygunsuz", "imha" => "imha", _ => "üretimde" }}\" durumunda; paketlenemez." +
-                    (part1.Metin("durum") == "uygunsuz" ? " Kalite sorumlusu serbest bırakmalıdır." : ""));
-            string? pakTarih = m.Metin("paketleme_tarihi");
-            string tarih = Gun(pakTarih is { Length: > 0 } pakSrc ? pakSrc : Bugun());
+            if (parti.Metin("durum") is "uygunsuz" or "imha" or "uretimde")
+                throw new Hata($"{parti.Metin("parti_no")} partisi \"{parti.Metin("durum") switch { "uygunsuz" => "uygunsuz", "imha" => "imha", _ => "üretimde" }}\" durumunda; paketlenemez." +
+                    (parti.Metin("durum") == "uygunsuz" ? " Kalite sorumlusu serbest bırakmalıdır." : ""));
+            string tarih = Gun(m.Metin("paketleme_tarihi") is { Length: > 0 } pakTarih ? pakTarih : Bugun());
             // Dates are compared as ordinal strings, which relies on the day format sorting
             // chronologically.
             if (string.CompareOrdinal(tarih, Bugun()) > 0) throw new Hata("Paketleme tarihi ileri bir tarih olamaz.");
             // asgari olgunlaşma süresi (Peynir Tebliği)
-            if (!part1["min_bitis"].Bos() && string.CompareOrdinal(tarih, part1.Metin("min_bitis")) < 0)
+            if (!parti["min_bitis"].Bos() && string.CompareOrdinal(tarih, parti.Metin("min_bitis")) < 0)
             {
-                int gun = GunFark(tarih, part1["min_bitis"]);
+                int gun = GunFark(tarih, parti["min_bitis"]);
                 // For raw-milk products, early packing is refused for every user, including
                 // managers.
                 if (!urun["cig_sutten"].Bos())
                     throw new Hata($"Çiğ sütten üretilen peynir en az {CigSutGun} gün olgunlaştırılmadan paketlenemez ve sevk edilemez (TGK Peynir Tebliği). " +
-                        $"{part1.Metin("parti_no")} için {gun} gün kaldı ({Tr.TarihBicim(part1["min_bitis"])}). Bu kilit hiçbir yetkiyle aşılamaz.");
+                        $"{parti.Metin("parti_no")} için {gun} gün kaldı ({Tr.TarihBicim(parti["min_bitis"])}). Bu kilit hiçbir yetkiyle aşılamaz.");
                 // Packing before min_bitis is allowed only for a manager who gives a non-blank
                 // reason.
                 if (!app.Kimlik.Yonetici || m.Metin("kilit_gerekcesi").Trim().Length == 0)
-                    throw new Hata($"Minimum olgunlaşma süresi dolmadı ({gun} gün kaldı, {Tr.TarihBicim(part1["min_bitis"])}). Erken paketlemeyi yalnız yönetici, gerekçe yazarak yapabilir.");
+                    throw new Hata($"Minimum olgunlaşma süresi dolmadı ({gun} gün kaldı, {Tr.TarihBicim(parti["min_bitis"])}). Erken paketlemeyi yalnız yönetici, gerekçe yazarak yapabilir.");
             }
             m["paketleme_tarihi"] = tarih;
             m["urun_id"] = urun.Id;
-            m["uretim_tarihi"] = part1["tarih"];
+            m["uretim_tarihi"] = parti["tarih"];
             // When no net weight is given, it is taken as quantity times pack weight. For example,
             // 40 × 0.5 kg gives 20 kg.
             if (m.Ondalik("net_kg") <= 0) m["net_kg"] = Yuvarla(m.Tam("adet") * urun.Ondalik("paket_kg"), 2);
             // On create the new lot is not yet stored, so this sum covers only the other lots of
             // the batch.
-            decimal pakKg = app.Db.DegerOndalik("SELECT COALESCE(SUM(`net_kg`),0) FROM `mamul_lot` WHERE `parti_id` = ?", part1.Id);
-            decimal kalan = PartiKg(part1) - pakKg;
+            decimal pakKg = app.Db.DegerOndalik("SELECT COALESCE(SUM(`net_kg`),0) FROM `mamul_lot` WHERE `parti_id` = ?", parti.Id);
+            decimal kalan = PartiKg(parti) - pakKg;
             if (m.Ondalik("net_kg") > kalan * 1.02m + 0.01m)
-                throw new Hata($"{part1.Metin("parti_no")} partisinde paketlenebilecek {L(Math.Max(0m, kalan), 1)} kg kaldı; {L(m["net_kg"], 1)} kg istendi.");
+                throw new Hata($"{parti.Metin("parti_no")} partisinde paketlenebilecek {L(Math.Max(0m, kalan), 1)} kg kaldı; {L(m["net_kg"], 1)} kg istendi.");
             if (!m["ambalaj_lot_id"].Bos())
             {
                 Kayit? ambalaj = Satir(app, "girdi_lot", m["ambalaj_lot_id"]);
@@ -95,7 +94,7 @@ namespace MandiraLot
             }
             // The expiry date is the packing date plus the product's shelf life in days.
             m["skt"] = TarihEkle(tarih, (int)urun.Tam("raf_omru_gun"));
-            m["lot_no"] = MamulLotNo(app, urun, part1, tarih);
+            m["lot_no"] = MamulLotNo(app, urun, parti, tarih);
             m["kalan_adet"] = m.Tam("adet");
             m["kalan_kg"] = m.Ondalik("net_kg");
             m["satis_birimi"] = urun.Metin("satis_birimi") is { Length: > 0 } birim ? birim : "kg";
@@ -103,17 +102,17 @@ namespace MandiraLot
             // VAT rate falls back only when it is null.
             if (m["liste_fiyati"] is null || m.Ondalik("liste_fiyati") <= 0) m["liste_fiyati"] = urun.Ondalik("liste_fiyati");
             if (m["kdv_orani"] is null) m["kdv_orani"] = urun.Ondalik("kdv_orani");
-            decimal parti = PartiKg(part1);
-            decimal toplamMaliyet = part1.Ondalik("sut_maliyeti") + part1.Ondalik("girdi_maliyeti") + part1.Ondalik("genel_gider") - part1.Ondalik("yan_urun_geliri");
+            decimal partiKg = PartiKg(parti);
+            decimal toplamMaliyet = parti.Ondalik("sut_maliyeti") + parti.Ondalik("girdi_maliyeti") + parti.Ondalik("genel_gider") - parti.Ondalik("yan_urun_geliri");
             // Base cost per kg is the batch cost net of by-product income, divided by batch kg. A
             // batch of 0 kg gives a cost of 0.
-            decimal temel = parti > 0 ? toplamMaliyet / parti : 0m;
+            decimal temel = partiKg > 0 ? toplamMaliyet / partiKg : 0m;
             if (!m["ambalaj_lot_id"].Bos() && m.Ondalik("net_kg") > 0)
             {
-                Kayit? ek = Satir(app, "girdi_lot", m["ambalaj_lot_id"]);
+                Kayit? ambalaj = Satir(app, "girdi_lot", m["ambalaj_lot_id"]);
                 // Packaging cost is spread over the lot weight. For example, 0.2 per pack × 40
                 // packs over 20 kg adds 0.4 per kg.
-                temel += (ek?.Ondalik("birim_fiyat") ?? 0m) * m.Tam("adet") / m.Ondalik("net_kg");
+                temel += (ambalaj?.Ondalik("birim_fiyat") ?? 0m) * m.Tam("adet") / m.Ondalik("net_kg");
             }
             m["kg_maliyet"] = Yuvarla(temel, 2);
             // A new lot keeps satista, blokeli or karantina. Any other incoming status becomes

@@ -29,14 +29,14 @@ public static partial class Ml
             {
                 // The key format must stay the same as the one built in the loop ("sut:" or
                 // "girdi:" followed by the id), or returned quantities will never be found.
-                var ek = o.Metin("kaynak") == "girdi" ? "girdi:" + o.Tam("girdi_lot_id").ToString(Inv) : "sut:" + o.Tam("sut_kabul_id").ToString(Inv);
-                geriAlinan[ek] = geriAlinan.GetValueOrDefault(ek) + o.Ondalik("miktar");
+                var anahtar = o.Metin("kaynak") == "girdi" ? "girdi:" + o.Tam("girdi_lot_id").ToString(Inv) : "sut:" + o.Tam("sut_kabul_id").ToString(Inv);
+                geriAlinan[anahtar] = geriAlinan.GetValueOrDefault(anahtar) + o.Ondalik("miktar");
             }
         }
         var tarih = p.Metin("tarih") is { Length: > 0 } t ? t : Bugun();
         string gun = Gun(tarih);
         var karisim = UrunPaylari(urun); // ürünün harmanlanan sütleri ve reçete payları
-        decimal toplamSut = 0, yagli = 0, agYagli = 0, sutTutarI = 0, girdiTutarI = 0;
+        decimal toplamSut = 0, yagli = 0, agYagli = 0, sutTutari = 0, girdiTutari = 0;
         var sutKg = new Dictionary<string, decimal>(StringComparer.Ordinal);   // harmandaki sütler
         var tukSut = new Dictionary<string, decimal>(StringComparer.Ordinal);  // seçilen tank lotlarının tükettikleri
         var tukGirdi = new Dictionary<string, decimal>(StringComparer.Ordinal);// seçilen girdi lotlarının tükettikleri
@@ -63,48 +63,48 @@ public static partial class Ml
                 // same sortable day format that Gun produces.
                 if (string.CompareOrdinal(lot.Metin("tarih"), gun) > 0)
                     throw new Hata(satir + ": " + lotNo + " partiden sonraki bir tarihte kabul edilmiş.");
-                string akey = "sut:" + lot.Id.ToString(Inv);
+                string anahtar = "sut:" + lot.Id.ToString(Inv);
                 // A closed tank lot is accepted only when the batch being edited already drew from
                 // it. Its returned quantity is what makes it usable again.
-                if (lot.Metin("durum") == "kapandi" && !geriAlinan.ContainsKey(akey))
+                if (lot.Metin("durum") == "kapandi" && !geriAlinan.ContainsKey(anahtar))
                     throw new Hata(satir + ": " + lotNo + " kapatılmış (boşaltılmış) tank lotu.");
                 if (!karisim.ContainsKey(lot.Metin("hayvan_turu")))
                     throw new Hata(satir + ": " + urun.Metin("ad") + " " + TurAdi(urun.Metin("sut_turu")) +
                                    " sütünden yapılır; " + lotNo + " " + Tr.TrKucuk(TurAdi(lot.Metin("hayvan_turu"))) + " sütü tankı.");
-                tukSut[akey] = tukSut.GetValueOrDefault(akey) + miktar;
+                tukSut[anahtar] = tukSut.GetValueOrDefault(anahtar) + miktar;
                 // The quantity the old record consumed is added back, so re-saving an unchanged
                 // batch does not count its own consumption twice.
-                decimal kalan = lot.Ondalik("kalan_litre") + geriAlinan.GetValueOrDefault(akey);
+                decimal kalan = lot.Ondalik("kalan_litre") + geriAlinan.GetValueOrDefault(anahtar);
                 // The check runs on the running total for this lot across all rows. It allows 0.05
                 // L of slack against rounding in the stored remaining volume.
-                if (tukSut[akey] > kalan + 0.05m)
+                if (tukSut[anahtar] > kalan + 0.05m)
                     throw new Hata(satir + ": " + lotNo + " tank lotunda kullanılabilir süt " + L(kalan, 1) +
-                                   " L; " + L(tukSut[akey], 1) + " L istendi.");
+                                   " L; " + L(tukSut[anahtar], 1) + " L istendi.");
 
                 toplamSut += miktar;
                 if (lot["ort_yag"] is not null) { agYagli += miktar * lot.Ondalik("ort_yag"); yagli += miktar; }
-                sutTutarI += miktar * lot.Ondalik("ort_birim_fiyat"); // lotun ortalama birim fiyatından
-                string hurufOzeti = lot.Metin("hayvan_turu");
-                sutKg[hurufOzeti] = sutKg.GetValueOrDefault(hurufOzeti) + miktar;
+                sutTutari += miktar * lot.Ondalik("ort_birim_fiyat"); // lotun ortalama birim fiyatından
+                string tur = lot.Metin("hayvan_turu");
+                sutKg[tur] = sutKg.GetValueOrDefault(tur) + miktar;
             }
             else
             {
                 var lot = Satir(app, "girdi_lot", k["girdi_lot_id"])
                           ?? throw new Hata(satir + ": girdi satırında girdi lotu seçilmelidir.");
-                string gkey = "girdi:" + lot.Id.ToString(Inv);
+                string anahtar = "girdi:" + lot.Id.ToString(Inv);
                 if (lot.Metin("durum") is "karantina" or "imha")
                     throw new Hata(satir + ": " + lot.Metin("girdi_adi") + " (" + lot.Metin("lot_kayit_no") + ") " +
                                    (lot.Metin("durum") == "karantina" ? "karantinada" : "imha edilmiş") + "; kullanılamaz.");
                 if (!lot["skt"].Bos() && string.CompareOrdinal(lot.Metin("skt"), gun) < 0)
                     throw new Hata(satir + ": " + lot.Metin("girdi_adi") + " lotunun SKT'si geçmiş (" + Tr.TarihBicim(lot["skt"]) + "); kullanılamaz.");
-                tukGirdi[gkey] = tukGirdi.GetValueOrDefault(gkey) + miktar;
-                decimal kalan = lot.Ondalik("kalan_miktar") + geriAlinan.GetValueOrDefault(gkey);
+                tukGirdi[anahtar] = tukGirdi.GetValueOrDefault(anahtar) + miktar;
+                decimal kalan = lot.Ondalik("kalan_miktar") + geriAlinan.GetValueOrDefault(anahtar);
                 // Ingredient stock gets a much tighter slack than milk (0.0001). Units such as kg
                 // or pieces are compared at three-decimal precision.
-                if (tukGirdi[gkey] > kalan + 0.0001m)
+                if (tukGirdi[anahtar] > kalan + 0.0001m)
                     throw new Hata(satir + ": " + lot.Metin("girdi_adi") + " (" + lot.Metin("lot_kayit_no") + ") lotunda " +
                                    Tr.SayiKisa(kalan, 3) + " " + lot.Metin("birim") + " kaldı.");
-                girdiTutarI += miktar * lot.Ondalik("birim_fiyat");
+                girdiTutari += miktar * lot.Ondalik("birim_fiyat");
             }
         }
 
@@ -120,12 +120,12 @@ public static partial class Ml
             // With all recipe shares at zero, the total falls back to 100 so the division below
             // cannot fail. Every target share then counts as 0%.
             if (hedefToplam == 0) hedefToplam = 100;
-            foreach (var (hurufKod, hedefPay) in karisim)
+            foreach (var (tur, hedefPay) in karisim)
             {
-                decimal gercekPay = sutKg.GetValueOrDefault(hurufKod) / toplamSut * 100;
+                decimal gercekPay = sutKg.GetValueOrDefault(tur) / toplamSut * 100;
                 decimal istenen = hedefPay / hedefToplam * 100;
                 if (Math.Abs(gercekPay - istenen) > 5)
-                    uyarilar.Add("Süt karışımı: " + Tr.TrKucuk(TurAdi(hurufKod)) + " payı %" + L(gercekPay, 1) +
+                    uyarilar.Add("Süt karışımı: " + Tr.TrKucuk(TurAdi(tur)) + " payı %" + L(gercekPay, 1) +
                                  " (ürün kartı: %" + L(istenen, 1) + ").");
             }
         }
@@ -134,8 +134,8 @@ public static partial class Ml
         // The fat average is weighted only by litres from lots that have a fat value. Lots with no
         // value are left out of both the numerator and the denominator.
         p["ort_yag"] = yagli > 0 ? Yuvarla(agYagli / yagli, 2) : null;
-        p["sut_maliyeti"] = Yuvarla(sutTutarI, 2);
-        p["girdi_maliyeti"] = Yuvarla(girdiTutarI, 2);
+        p["sut_maliyeti"] = Yuvarla(sutTutari, 2);
+        p["girdi_maliyeti"] = Yuvarla(girdiTutari, 2);
         p["genel_gider"] = Yuvarla(toplamSut * app.SektorAyarOndalik("genel_gider_litre", 1.4m), 2);
         p["yan_urun_geliri"] = Yuvarla(p.Ondalik("pas_litre") * app.SektorAyarOndalik("pas_fiyati", 0.35m), 2);
 
@@ -409,7 +409,7 @@ public static partial class Ml
                 // Only whole packages are suggested. Example: 10.5 kg with 0.5 kg packages gives
                 // 21 pieces and a net of 10.50 kg. Values the user has already filled in are kept.
                 k["adet"] ??= (long)Math.Floor(kg / lotUrun.Ondalik("paket_kg"));
-                k["net_kg"] ??= Yuvarla((decimal)Cevir.Tam(k["adet"]) * lotUrun.Ondalik("paket_kg"), 2);
+                k["net_kg"] ??= Yuvarla(Cevir.Tam(k["adet"]) * lotUrun.Ondalik("paket_kg"), 2);
                 k["liste_fiyati"] ??= lotUrun["liste_fiyati"];
                 k["kdv_orani"] ??= lotUrun["kdv_orani"];
             }

@@ -65,7 +65,7 @@ namespace MandiraLot
         /// </summary>
         private static readonly string[] HakedisSabit = { "uretici_id", "baslangic", "bitis", "litre", "brut_tutar", "nakliye_kesintisi", "stopaj", "bagkur", "mahsup", "devreden_borc" };
 
-        internal static bool dy(object? x) => Cevir.NullVeyaBos(x);
+        internal static bool DegerYok(object? x) => Cevir.NullVeyaBos(x);
 
         /// <summary>
         /// Taraf is musteri, uretici or her. Yon is borc or alacak.

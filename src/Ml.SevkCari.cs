@@ -38,7 +38,7 @@ namespace MandiraLot
             decimal ara = 0, net = 0, kdv = 0;
             var uyarilar = new List<string>();
             var talep = new Dictionary<string, long>(StringComparer.Ordinal); // aynı lottan birden çok satırın toplamı için
-            var sondakiKopyalar = kalemler.Select(k => k.Tam("mamul_lot_id")).ToList();
+            var belgedekiLotlar = kalemler.Select(k => k.Tam("mamul_lot_id")).ToList();
             for(int sira = 0; sira < kalemler.Count; sira++)
             {
                 var k = kalemler[sira]; string satir = (sira + 1).ToString(Inv) + ". satır";
@@ -74,7 +74,7 @@ namespace MandiraLot
                     var geri = app.Db.Satir("SELECT `id`, `lot_no`, `skt` FROM `mamul_lot` WHERE `urun_id` = ? AND `durum` = 'satista' AND `kalan_adet` > 0 AND `skt` < ? AND `id` <> ? ORDER BY `skt` ASC LIMIT 1", lot.Tam("urun_id"), lot.Metin("skt"), lotId);
                     // No warning when the earlier lot is also on this note, since that lot is
                     // already being shipped.
-                    if(geri != null && !sondakiKopyalar.Contains(geri.Id)) uyarilar.Add("FEFO: " + lotNo + " yerine SKT'si daha yakın " + geri.Metin("lot_no") + " (" + geri["skt"].TarihBicim() + ") önce çıkmalıydı.");
+                    if(geri != null && !belgedekiLotlar.Contains(geri.Id)) uyarilar.Add("FEFO: " + lotNo + " yerine SKT'si daha yakın " + geri.Metin("lot_no") + " (" + geri["skt"].TarihBicim() + ") önce çıkmalıydı.");
                 }
                 if(belgeTuru == "satis" || belgeTuru == "numune" || belgeTuru == "imha")
                 {
@@ -85,22 +85,22 @@ namespace MandiraLot
                     // version had already taken from it. Without that, editing a note would count
                     // its own quantities twice. Example: 10 left plus 4 already on the note gives
                     // 14 available.
-                    long volan = lot.Tam("kalan_adet") + eskiLot.GetValueOrDefault(lotId);
-                    if(talep[lotKey] > volan) throw new Hata(satir + ": " + lotNo + " lotunda " + volan.ToString(Inv) + " adet var; " + talep[lotKey].ToString(Inv) + " adet istendi.");
+                    long mevcut = lot.Tam("kalan_adet") + eskiLot.GetValueOrDefault(lotId);
+                    if(talep[lotKey] > mevcut) throw new Hata(satir + ": " + lotNo + " lotunda " + mevcut.ToString(Inv) + " adet var; " + talep[lotKey].ToString(Inv) + " adet istendi.");
                 }
                 if(belgeTuru == "iade")
                 {
                     if(k["iade_nedeni"].Bos() || k["iade_karari"].Bos()) throw new Hata(satir + ": iade nedeni ve iade kararı seçilmelidir.");
-                    long nedeni = app.Db.DegerTam("SELECT COALESCE(SUM(k.`adet`),0) FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`mamul_lot_id` = ? AND s.`musteri_id` = ? AND s.`belge_turu` = 'satis'", lotId, musteri.Id);
-                    long verilen = app.Db.DegerTam("SELECT COALESCE(SUM(k.`adet`),0) FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`mamul_lot_id` = ? AND s.`musteri_id` = ? AND s.`belge_turu` = 'iade'" + (eski == null ? "" : " AND s.`id` <> " + eski.Id.ToString(Inv)), lotId, musteri.Id);
+                    long satilan = app.Db.DegerTam("SELECT COALESCE(SUM(k.`adet`),0) FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`mamul_lot_id` = ? AND s.`musteri_id` = ? AND s.`belge_turu` = 'satis'", lotId, musteri.Id);
+                    long iadeAlinan = app.Db.DegerTam("SELECT COALESCE(SUM(k.`adet`),0) FROM `sevkiyat_kalem` k JOIN `sevkiyat` s ON s.`id` = k.`sevkiyat_id` WHERE k.`mamul_lot_id` = ? AND s.`musteri_id` = ? AND s.`belge_turu` = 'iade'" + (eski == null ? "" : " AND s.`id` <> " + eski.Id.ToString(Inv)), lotId, musteri.Id);
                     // Return totals use an "iade"-prefixed key in the same dictionary, so they
                     // never mix with the plain lot-id keys that track outgoing demand.
                     string talepKey = "iade" + lotId.ToString(Inv); talep[talepKey] = talep.GetValueOrDefault(talepKey) + h.Adet;
                     // Returnable amount is units sold to this customer from the lot minus units
                     // already returned, leaving this note's saved rows out. Example: 20 sold and
                     // 15 returned allows at most 5.
-                    if(talep[talepKey] > nedeni - verilen)
-                        throw new Hata(satir + ": " + lotNo + " lotundan bu müşteriye " + nedeni.ToString(Inv) + " adet satıldı, " + verilen.ToString(Inv) + " adet iade alındı; fazla iade girilemez.");
+                    if(talep[talepKey] > satilan - iadeAlinan)
+                        throw new Hata(satir + ": " + lotNo + " lotundan bu müşteriye " + satilan.ToString(Inv) + " adet satıldı, " + iadeAlinan.ToString(Inv) + " adet iade alındı; fazla iade girilemez.");
                 }
                 if(plasiyer && h.Iskonto > maxIsk) throw new Hata(satir + ": plasiyer en fazla %" + L(maxIsk, 1) + " iskonto verebilir.");
                 ara += h.Ara; net += h.Net; kdv += h.Kdv;

@@ -32,7 +32,7 @@ public static partial class Ml
     /// <summary>Sayı okur: boş/ayrıştırılamaz 'null'; ondalık ayırıcı olarak virgül de kabul edilir.</summary>
     public static decimal? Sayi(object? d)
     {
-        if (d is decimal decimal_sonuc) return decimal_sonuc;
+        if (d is decimal ondalik) return ondalik;
         if (d is long or int or double) return Cevir.Ondalik(d);
         var t = Metin(d).Replace(" ", string.Empty, StringComparison.Ordinal);
         if (t == string.Empty) return null;
@@ -165,7 +165,7 @@ public static partial class Ml
             l.Add(r);
         }
 
-        decimal so = app.SektorAyarOndalik("stopaj_orani", 1m), bo = app.SektorAyarOndalik("bagkur_orani", 1m);
+        decimal stopajOrani = app.SektorAyarOndalik("stopaj_orani", 1m), bagkurOrani = app.SektorAyarOndalik("bagkur_orani", 1m);
         var sonuc = new Dictionary<long, HakedisHesap>();
         foreach (var (uretici_id, satir) in grup)
         {
@@ -193,8 +193,8 @@ public static partial class Ml
             decimal nak = Yuvarla(litre * u.Ondalik("nakliye_kesintisi"), 2);
             // Withholding and Bağkur are taken from the rounded gross amount, as percentages from
             // sector settings. A non-empty flag on the producer turns each one on.
-            decimal stp = !Cevir.Bos(u["stopaj_tabi"]) ? Yuvarla(brut * so / 100m, 2) : 0;
-            decimal bag = !Cevir.Bos(u["bagkur_tabi"]) ? Yuvarla(brut * bo / 100m, 2) : 0;
+            decimal stp = !Cevir.Bos(u["stopaj_tabi"]) ? Yuvarla(brut * stopajOrani / 100m, 2) : 0;
+            decimal bag = !Cevir.Bos(u["bagkur_tabi"]) ? Yuvarla(brut * bagkurOrani / 100m, 2) : 0;
             decimal net = Yuvarla(brut - nak - stp - bag, 2);
             // A negative balance is read as money the producer owes; only that part is offset, and
             // a positive balance gives zero.
@@ -363,10 +363,9 @@ public static partial class Ml
 
         if (eski != null)
         {
-            var zaman = Cevir.Tarih(eski["olusturma"]);
             // The 24-hour limit runs from the stored creation time of the existing record. A
             // record with no creation time is not limited.
-            if (zaman is { } _zaman && _zaman < Saat.Simdi.AddDays(-1) && !Yetkili(app, "kalite"))
+            if (Cevir.Tarih(eski["olusturma"]) is { } zaman && zaman < Saat.Simdi.AddDays(-1) && !Yetkili(app, "kalite"))
                 throw new Hata("24 saati geçen kalite kaydını yalnızca kalite sorumlusu değiştirebilir (değişiklikler işlem kaydına yazılır).");
         }
 
@@ -376,36 +375,36 @@ public static partial class Ml
             var oda = Satir(app, "depo_oda", k["depo_oda_id"]);
             if (oda != null)
             {
-                if (dy(k["alt_limit"])) k["alt_limit"] = oda["hedef_sicaklik_min"] != null ? oda.Ondalik("hedef_sicaklik_min") : null;
-                if (dy(k["ust_limit"])) k["ust_limit"] = oda["hedef_sicaklik_max"] != null ? oda.Ondalik("hedef_sicaklik_max") : null;
+                if (DegerYok(k["alt_limit"])) k["alt_limit"] = oda["hedef_sicaklik_min"] != null ? oda.Ondalik("hedef_sicaklik_min") : null;
+                if (DegerYok(k["ust_limit"])) k["ust_limit"] = oda["hedef_sicaklik_max"] != null ? oda.Ondalik("hedef_sicaklik_max") : null;
             }
             Birim("°C");
         }
         else if (tur == "salamura_tuz")
         {
-            if (dy(k["alt_limit"])) k["alt_limit"] = app.SektorAyarOndalik("salamura_tuz_min", 10m);
-            if (dy(k["ust_limit"])) k["ust_limit"] = app.SektorAyarOndalik("salamura_tuz_max", 14m);
+            if (DegerYok(k["alt_limit"])) k["alt_limit"] = app.SektorAyarOndalik("salamura_tuz_min", 10m);
+            if (DegerYok(k["ust_limit"])) k["ust_limit"] = app.SektorAyarOndalik("salamura_tuz_max", 14m);
             Birim("%");
         }
         else if (tur == "pastorizasyon")
         {
-            if (dy(k["alt_limit"])) k["alt_limit"] = app.SektorAyarOndalik("past_min_sicaklik", 72m);
+            if (DegerYok(k["alt_limit"])) k["alt_limit"] = app.SektorAyarOndalik("past_min_sicaklik", 72m);
             Birim("°C");
         }
         else if (tur == "su_klor")
         {
-            if (dy(k["alt_limit"])) k["alt_limit"] = 0.2m;
-            if (dy(k["ust_limit"])) k["ust_limit"] = 0.5m;
+            if (DegerYok(k["alt_limit"])) k["alt_limit"] = 0.2m;
+            if (DegerYok(k["ust_limit"])) k["ust_limit"] = 0.5m;
             Birim("ppm");
         }
 
         object? olculen = k["olculen_deger"];
         long uygun = 1;
         // With no measured value the record stays compliant, and a missing limit is skipped.
-        if (!dy(olculen))
+        if (!DegerYok(olculen))
         {
-            if (!dy(k["alt_limit"]) && Cevir.Ondalik(olculen) < k.Ondalik("alt_limit")) uygun = 0;
-            if (!dy(k["ust_limit"]) && Cevir.Ondalik(olculen) > k.Ondalik("ust_limit")) uygun = 0;
+            if (!DegerYok(k["alt_limit"]) && Cevir.Ondalik(olculen) < k.Ondalik("alt_limit")) uygun = 0;
+            if (!DegerYok(k["ust_limit"]) && Cevir.Ondalik(olculen) > k.Ondalik("ust_limit")) uygun = 0;
         }
         k["uygun"] = uygun;
 
@@ -421,7 +420,7 @@ public static partial class Ml
         }
         // New compliant measurements close on their own, except complaint, recall and official
         // inspection records, which stay open.
-        if (eski == null && uygun == 1 && !dy(olculen) && tur is not ("musteri_sikayeti" or "geri_cagirma" or "resmi_denetim"))
+        if (eski == null && uygun == 1 && !DegerYok(olculen) && tur is not ("musteri_sikayeti" or "geri_cagirma" or "resmi_denetim"))
             durum = "kapali";
         k["durum"] = durum;
         // The closing date is set only if it is empty, so a date entered earlier is kept.
