@@ -30,25 +30,25 @@ public static class HakedisSayfasi
     {
         // When a date parameter is missing or cannot be parsed, the previous period is used
         // instead.
-        var (berBas, berBit) = Ml.OncekiDonem();
-        var bas = Alan.TarihCoz(Ml.Metin(b.Al("bas"))) ?? berBas; var bit = Alan.TarihCoz(Ml.Metin(b.Al("bit"))) ?? berBit;
+        var (oncekiBas, oncekiBit) = Ml.OncekiDonem();
+        var bas = Alan.TarihCoz(Ml.Metin(b.Al("bas"))) ?? oncekiBas; var bit = Alan.TarihCoz(Ml.Metin(b.Al("bit"))) ?? oncekiBit;
         // Ordinal comparison is valid because dates are yyyy-MM-dd strings. A reversed range is
         // swapped rather than rejected.
         if (string.CompareOrdinal(bit, bas) < 0) (bas, bit) = (bit, bas);
         // Clears every other page parameter, so only the new range survives the reload.
-        void TekDoneme(string yb, string yt) { b.Parametreler.Clear(); b.Parametreler["bas"] = yb; b.Parametreler["bit"] = yt; b.Yenile(); }
+        void TekDoneme(string yeniBas, string yeniBit) { b.Parametreler.Clear(); b.Parametreler["bas"] = yeniBas; b.Parametreler["bit"] = yeniBit; b.Yenile(); }
         var bugun = Ml.Bugun();
         var oncekiAy = Ml.OncekiAyBasi(bugun);
         // `[..8]` keeps the year-month prefix with its trailing dash, and the day is appended to
         // it.
-        var cereyanlar = new[]
+        var hazirDonemler = new[]
         {
             (bugun[..8] + "01", bugun[..8] + "15"),                       // ayın ilk yarısı
             (bugun[..8] + "16", Ml.AySonu(bugun)),                        // ayın ikinci yarısı
             (oncekiAy[..8] + "16", Ml.AySonu(oncekiAy)),                  // önceki ikinci yarı
         };
         // The preset that exactly matches the current range is drawn as the primary button.
-        Button Ceyrek((string Bas, string Bit) d) => Ui.Buton(Ml.DonemAdi(d.Bas, d.Bit), d.Bas == bas && d.Bit == bit ? "ana" : "hayalet", null, () => TekDoneme(d.Bas, d.Bit));
+        Button DonemDugmesi((string Bas, string Bit) d) => Ui.Buton(Ml.DonemAdi(d.Bas, d.Bit), d.Bas == bas && d.Bit == bit ? "ana" : "hayalet", null, () => TekDoneme(d.Bas, d.Bit));
         // Relies on `bas`/`bit` being yyyy-MM-dd. Any other format throws here.
         var basG = Ui.Tarih(null, DateTime.ParseExact(bas, "yyyy-MM-dd", Inv));
         basG.Width = 150;
@@ -58,7 +58,7 @@ public static class HakedisSayfasi
         donem.VerticalAlignment = VerticalAlignment.Center;
         var filtre = new WrapPanel();
         // An empty date picker falls back to today.
-        foreach (UIElement oge in new[] { donem, basG, bitG, Ui.Buton("Hesapla", "ikincil", "hesap", () => TekDoneme(basG.Deger?.ToString("yyyy-MM-dd", Inv) ?? DateTime.Today.ToString("yyyy-MM-dd", Inv), bitG.Deger?.ToString("yyyy-MM-dd", Inv) ?? DateTime.Today.ToString("yyyy-MM-dd", Inv))), Ceyrek(cereyanlar[2]), Ceyrek(cereyanlar[0]), Ceyrek(cereyanlar[1]) })
+        foreach (UIElement oge in new[] { donem, basG, bitG, Ui.Buton("Hesapla", "ikincil", "hesap", () => TekDoneme(basG.Deger?.ToString("yyyy-MM-dd", Inv) ?? DateTime.Today.ToString("yyyy-MM-dd", Inv), bitG.Deger?.ToString("yyyy-MM-dd", Inv) ?? DateTime.Today.ToString("yyyy-MM-dd", Inv))), DonemDugmesi(hazirDonemler[2]), DonemDugmesi(hazirDonemler[0]), DonemDugmesi(hazirDonemler[1]) })
         {
             if (oge is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 4);
             filtre.Children.Add(oge);
@@ -70,11 +70,11 @@ public static class HakedisSayfasi
         {
             var secimler = new List<(long UretId, CheckBox On)>();
             var satirlar = new List<object?[]>();
-            decimal losumTop = 0, brutTop = 0, naklTop = 0, stopTop = 0, bagTop = 0, mahTop = 0, netTop = 0;
+            decimal litreTop = 0, brutTop = 0, naklTop = 0, stopTop = 0, bagTop = 0, mahTop = 0, netTop = 0;
             var idler = new List<long>();
             foreach (var (uretId, h) in hesap)
             {
-                losumTop += h.Litre; brutTop += h.BrutTutar; naklTop += h.NakliyeKesintisi; stopTop += h.Stopaj; bagTop += h.Bagkur; mahTop += h.Mahsup; netTop += h.Net;
+                litreTop += h.Litre; brutTop += h.BrutTutar; naklTop += h.NakliyeKesintisi; stopTop += h.Stopaj; bagTop += h.Bagkur; mahTop += h.Mahsup; netTop += h.Net;
                 var onay = new CheckBox { IsChecked = true, ToolTip = "Seç" };
                 secimler.Add((uretId, onay));
                 idler.Add(uretId);
@@ -84,10 +84,10 @@ public static class HakedisSayfasi
                     h.DevredenBorc > 0 ? Ui.IkiSatir(Tr.ParaBicim(h.Mahsup, "₺"), "devreden " + Tr.ParaBicim(h.DevredenBorc, "₺"), false, "DangerBrush") : Tr.ParaBicim(h.Mahsup, "₺"),
                     Ui.Kalin(Tr.ParaBicim(h.Net, "₺")), Cevir.Bos(h.Uretici["iban"]) ? Ui.Rozet("IBAN yok", "turuncu", true) : null]);
             }
-            object?[] toplamSatir = [null, Ui.Kalin("Toplam"), null, Ui.Kalin(Ml.L(losumTop, 1)), null, Ui.Kalin(Tr.ParaBicim(brutTop, "₺")), Tr.ParaBicim(naklTop, "₺"), Tr.ParaBicim(stopTop, "₺"), Tr.ParaBicim(bagTop, "₺"), Tr.ParaBicim(mahTop, "₺"), Ui.Kalin(Tr.ParaBicim(netTop, "₺")), null];
+            object?[] toplamSatir = [null, Ui.Kalin("Toplam"), null, Ui.Kalin(Ml.L(litreTop, 1)), null, Ui.Kalin(Tr.ParaBicim(brutTop, "₺")), Tr.ParaBicim(naklTop, "₺"), Tr.ParaBicim(stopTop, "₺"), Tr.ParaBicim(bagTop, "₺"), Tr.ParaBicim(mahTop, "₺"), Ui.Kalin(Tr.ParaBicim(netTop, "₺")), null];
 
-            var sutun = Ui.Tablo([new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("Üretici", false, "2*", 150), (TabloSutunu)"Gün:sag", (TabloSutunu)"Litre:sag", (TabloSutunu)"Yağ:sag", (TabloSutunu)"Brüt:sag",
-                (TabloSutunu)"Nakliye:sag", (TabloSutunu)"Stopaj:sag", (TabloSutunu)"Bağ-Kur:sag", (TabloSutunu)"Yem/avans mahsubu:sag", (TabloSutunu)"Net ödenecek:sag", new TabloSutunu(string.Empty, false, "Auto")],
+            var tablo = Ui.Tablo([new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("Üretici", false, "2*", 150), "Gün:sag", "Litre:sag", "Yağ:sag", "Brüt:sag",
+                "Nakliye:sag", "Stopaj:sag", "Bağ-Kur:sag", "Yem/avans mahsubu:sag", "Net ödenecek:sag", new TabloSutunu(string.Empty, false, "Auto")],
                 satirlar, toplamSatir, i => Gezgin.Ac("uretici", idler[i]), "Kayıt bulunamadı.", true, null, true);
 
             void Olustur()
@@ -109,7 +109,7 @@ public static class HakedisSayfasi
                 b.Yenile();
             }
             var toplubuton = Ui.Buton("Seçilenler için taslak hakediş oluştur", "ana", "onay", Olustur);
-            gorunum.Children.Add(Ui.Kart(sutun, "Hakedişe girmemiş süt — " + Ml.DonemAdi(bas, bit), toplubuton));
+            gorunum.Children.Add(Ui.Kart(tablo, "Hakedişe girmemiş süt — " + Ml.DonemAdi(bas, bit), toplubuton));
         }
         else gorunum.Children.Add(Ui.Kart(Ui.Bos("Bu dönemde hakedişe girmemiş kabul edilmiş süt yok.", "cuzdan")));
 
@@ -188,11 +188,11 @@ public static class HakedisSayfasi
             var eylemler = Ui.Yatay(6, onayla, odendi, disa);
             // The total goes in the Net column, with the label one column to its left.
             object?[] toplamSatir = [null, null, null, null, null, null, null, Ui.Kalin("Toplam"), Ui.Kalin(Tr.ParaBicim(toplam, "₺")), null, null, null];
-            var sutun = Ui.Tablo([new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("No"), new TabloSutunu("Üretici", false, "2*", 140), new TabloSutunu("Dönem"),
-                (TabloSutunu)"Litre:sag", (TabloSutunu)"Brüt:sag", (TabloSutunu)"Kesintiler:sag", (TabloSutunu)"Mahsup:sag", (TabloSutunu)"Net:sag",
+            var tablo = Ui.Tablo([new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("No"), new TabloSutunu("Üretici", false, "2*", 140), new TabloSutunu("Dönem"),
+                "Litre:sag", "Brüt:sag", "Kesintiler:sag", "Mahsup:sag", "Net:sag",
                 new TabloSutunu("Durum"), new TabloSutunu("e-Müstahsil"), new TabloSutunu(string.Empty, false, "Auto")],
                 satirlar, toplamSatir, null, "Kayıt bulunamadı.", true, null, true);
-            gorunum.Children.Add(Ui.Kart(sutun, "Dönemin hakedişleri", eylemler));
+            gorunum.Children.Add(Ui.Kart(tablo, "Dönemin hakedişleri", eylemler));
         }
 
         gorunum.Children.Add(Ui.Ipucu("Brüt = dönemdeki kabul/şartlı kabul kalemlerinin tutarı (laboratuvar sonuçları sonradan girildiyse fiyat yeniden hesaplanmış olur). "

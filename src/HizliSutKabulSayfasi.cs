@@ -54,7 +54,7 @@ public static class HizliSutKabulSayfasi
         SecimAlani hSec = Ui.Secim(null, Ml.Turler, tur);
         hSec.Width = 120;
         Border ustKart = Ui.Kart(Ui.Yatay(8, vSec, tSec, hSec,
-            Ui.Buton("Tank lotunu aç", "ikincil", "yenile", () => mh(vSec.SeciliDeger ?? "sabah", tSec.SeciliDeger ?? "kapi", hSec.SeciliDeger ?? "inek", null))));
+            Ui.Buton("Tank lotunu aç", "ikincil", "yenile", () => yenidenAc(vSec.SeciliDeger ?? "sabah", tSec.SeciliDeger ?? "kapi", hSec.SeciliDeger ?? "inek", null))));
 
         Yigin icerik = Ui.Dikey(16, [ustKart]);
         var gelenler = tank != null ? app.Kalemler("sut_kabul", tank.Id) : new List<Kayit>();
@@ -76,10 +76,9 @@ public static class HizliSutKabulSayfasi
             u.Metin("kod") + " · " + u.Metin("ad_soyad") + (Cevir.Bos(u["koy_mahalle"]) ? "" : $" ({u.Metin("koy_mahalle")})") + (u.Metin("durum") == "blokeli" ? " — BLOKELİ" : u.Metin("durum") != "aktif" ? " — askıda" : ""))), null, "Üretici seçin…");
         SayiAlani miktar = Ui.Sayi("Miktar", null, 1);
         string birim = "litre";
-        Action<string> birimSec = x => birim = x;
         // The unit is held in a captured local that the handler reads on save, not in a control
         // value.
-        UIElement birimSecici = Alan("Birim", MlArayuz.SecimDugmeleri([("litre", "Litre"), ("kg", "Kg (kantar)")], birim, birimSec));
+        UIElement birimSecici = Alan("Birim", MlArayuz.SecimDugmeleri([("litre", "Litre"), ("kg", "Kg (kantar)")], birim, x => birim = x));
 
         MetinAlani guzergah = Ui.Metin("Güzergâh / köy tankı");
         MetinAlani yag = Ui.Metin("Yağ %", null, "3,80"), protein = Ui.Metin("Protein %", null, "3,25"),
@@ -176,7 +175,7 @@ public static class HizliSutKabulSayfasi
             else
                 app.Bildir("basari", "Kabul edildi: " + ozet + " · " + Tr.ParaBicim(son["tutar"]));
             KayitIslemleri.Duyur("sut_kabul", tankId);
-            mh(vardiya, toplama, tur, tankId);
+            yenidenAc(vardiya, toplama, tur, tankId);
         });
         kaydet.MinHeight = 40;
         kaydet.HorizontalAlignment = HorizontalAlignment.Left;
@@ -258,7 +257,7 @@ public static class HizliSutKabulSayfasi
 
         // This redraws the page with only the given selections. Clear drops any old id, so an id
         // is set only when a positive tank id is passed, and "Tank lotunu aç" passes null.
-        void mh(string v, string tp, string tr, long? tankId) // seçimlerle aynı ekranı yeniden aç
+        void yenidenAc(string v, string tp, string tr, long? tankId) // seçimlerle aynı ekranı yeniden aç
         {
             b.Parametreler.Clear();
             b.Parametreler["vardiya"] = v;

@@ -30,9 +30,9 @@ public static class LotIzlemeSayfasi
         string q = Ml.Metin(b.Al("q"));
         // Older links may carry the table name in "v" instead of a kind in "tur"; VHarita maps it
         // to the kind, but only when "tur" is not already a known kind.
-        if (!turler.ContainsKey(tur) && VHarita.TryGetValue(Ml.Metin(b.Al("v")), out var altSinif))
+        if (!turler.ContainsKey(tur) && VHarita.TryGetValue(Ml.Metin(b.Al("v")), out var eskiTur))
         {
-            tur = altSinif;
+            tur = eskiTur;
         }
 
         var ara = Ui.Metin(null, q, "Lot no, parti no, tank lotu, girdi lotu, üretici ya da müşteri");
@@ -115,13 +115,13 @@ public static class LotIzlemeSayfasi
         if (!turler.ContainsKey(tur) || id == 0)
         {
             var son = app.Db.Satirlar("SELECT * FROM `mamul_lot` ORDER BY `id` DESC LIMIT 8");
-            var yas = Ui.Tablo(
+            var sonTablo = Ui.Tablo(
                 [new TabloSutunu("Mamul lot"), new TabloSutunu("Ürün", false, "2*"), "Paketleme", new TabloSutunu("Durum")],
                 son.Select(l => (object[])[l.Metin("lot_no"), app.GorunumAdi("urun", l.Tam("urun_id")), Tr.TarihBicim(l["paketleme_tarihi"]),
                     Ui.Rozet(Ml.MamulDurum.GetValueOrDefault(l.Metin("durum"), l.Metin("durum")), l.Metin("durum") == "geri_cagrildi" ? "kirmizi" : "gri")]).ToList(),
                 null, k => Al("mamul", son[k].Id),
                 "Henüz mamul lot yok.", true, null, false);
-            return Ui.Dikey(16, giris, Ui.Kart(yas, "Son paketlenen lotlar"),
+            return Ui.Dikey(16, giris, Ui.Kart(sonTablo, "Son paketlenen lotlar"),
                 Ui.Ipucu("5996 sayılı Kanun izlenebilirlik yükümlülüğü (bir adım geri, bir adım ileri) için: başlangıç noktası girin; sistem tüm zinciri tek ekranda gösterir."));
         }
 
@@ -136,11 +136,11 @@ public static class LotIzlemeSayfasi
         var geriAgac = Ml.IzleGeri(app, coz.Kimlikler);
         var ileri = Ml.IzleIleri(app, coz.Kimlikler);
 
-        var gelen = Ui.Dikey(16, giris);
+        var icerik = Ui.Dikey(16, giris);
 
         // The tank lot count sums tank lots per production batch, so a tank used in two batches is
         // counted twice.
-        gelen.Children.Add(Ui.DengeliIzgara([
+        icerik.Children.Add(Ui.DengeliIzgara([
             Ui.Istatistik("Üretim partisi", geriAgac.Count.ToString(Inv), "fabrika", "mor"),
             Ui.Istatistik("Tank lotu", geriAgac.Sum(g => g.Sut.Count).ToString(Inv), "sut", "mavi"),
             Ui.Istatistik("Mamul lot", ileri.Mamul.Count.ToString(Inv), "kutu", "turuncu"),
@@ -158,7 +158,7 @@ public static class LotIzlemeSayfasi
             // The reason box may be empty; GeriCagir then writes "belirtilmedi" in place of a
             // reason.
             var buton = Ui.Buton("Geri çağırma başlat", "tehlike", "uyari", () => GeriCagir(app, b, coz.Baslik, ileri, gerekce.Deger!));
-            gelen.Children.Add(Ui.Kart(Ui.Dikey(10, Ui.Yatay(8, gerekce, buton), Ui.Ipucu(
+            icerik.Children.Add(Ui.Kart(Ui.Dikey(10, Ui.Yatay(8, gerekce, buton), Ui.Ipucu(
                 "Zincirdeki " + ileri.Mamul.Count + " mamul lot \"geri çağrıldı\" durumuna alınır (satış ve sevkiyat kilitlenir), kalite kaydı açılır. "
                 + "Resmi bildirim (il/ilçe tarım müdürlüğü) ayrıca yapılmalıdır.")), "Geri çağırma"));
         }
@@ -205,14 +205,14 @@ public static class LotIzlemeSayfasi
                         Tr.Kisalt(k.Metin("duzeltici_faaliyet"), 80)
                     ]).ToList(), null, null, "Kayıt bulunamadı.", true, null, false));
             }
-            gelen.Children.Add(Ui.Kart(bolum, "Geri izleme · " + p.Metin("parti_no")));
+            icerik.Children.Add(Ui.Kart(bolum, "Geri izleme · " + p.Metin("parti_no")));
         }
 
         // An empty backward tree means the starting record has not been used in any production
         // batch yet.
         if (geriAgac.Count == 0)
         {
-            gelen.Children.Add(Ui.Kart(Ui.Bos("Bu başlangıç noktasından üretim partisine ulaşılamadı (henüz üretimde kullanılmamış).", "hedef")));
+            icerik.Children.Add(Ui.Kart(Ui.Bos("Bu başlangıç noktasından üretim partisine ulaşılamadı (henüz üretimde kullanılmamış).", "hedef")));
         }
 
         // İleri izleme: mamul lotlar ve müşteriler
@@ -231,9 +231,9 @@ public static class LotIzlemeSayfasi
             ileri.Sevk.Select(r =>
             {
                 // Unknown document kinds fall through and show the raw stored value.
-                string sh = r.Metin("belge_turu") switch { "satis" => "Satış", "iade" => "İade", "numune" => "Numune", "imha" => "İmha", var t => t };
+                string turAdi = r.Metin("belge_turu") switch { "satis" => "Satış", "iade" => "İade", "numune" => "Numune", "imha" => "İmha", var t => t };
                 return (object[])[
-                    Tr.TarihBicim(r["s_tarih"]), r.Metin("belge_no"), Ui.Rozet(sh, r.Metin("belge_turu") == "iade" ? "sari" : "mavi"),
+                    Tr.TarihBicim(r["s_tarih"]), r.Metin("belge_no"), Ui.Rozet(turAdi, r.Metin("belge_turu") == "iade" ? "sari" : "mavi"),
                     Cevir.Bos(r["musteri_id"]) ? "—" : app.GorunumAdi("musteri", r.Tam("musteri_id")),
                     ileri.Mamul.TryGetValue(r.Tam("mamul_lot_id"), out var ml) ? ml.Metin("lot_no") : string.Empty,
                     r.Tam("adet").ToString(Inv), Ml.L(r["kg"], 1)
@@ -247,12 +247,12 @@ public static class LotIzlemeSayfasi
             Ui.Baglanti(m.Musteri?.Metin("unvan") ?? "?", () => { if (m.Musteri is not null) Gezgin.Ac("musteri", m.Musteri.Id); }),
             m.Musteri?.Metin("yetkili"), Cevir.Bos(m.Musteri?["telefon"]) ? "—" : Tr.TelefonBicim(m.Musteri!.Metin("telefon")),
             string.Join(", ", m.Lotlar), m.Adet.ToString(Inv), Ml.L(m.Kg, 1), Tr.TarihBicim(m.Son),
-            Ml.Whatsapp(m.Musteri?.Metin("telefon"), Ml.GeriCagirmaMesaji(app, m)) is { } wa ? (FrameworkElement)Ui.Buton("WhatsApp", "hayalet", "whatsapp",
+            Ml.Whatsapp(m.Musteri?.Metin("telefon"), Ml.GeriCagirmaMesaji(app, m)) is { } wa ? Ui.Buton("WhatsApp", "hayalet", "whatsapp",
                 () => Ileti.Baglanti(wa)) : null!
             ]).ToList(), null, null, "Piyasaya çıkan ürün yok.", true, null, true);
-        gelen.Children.Add(Ui.Kart(Ui.Dikey(10, mamulTablo, Ui.UstBaslik("Sevkiyatlar"), sevkTablo, Ui.UstBaslik("Etkilenen müşteriler"), musteriTablo), "İleri izleme"));
+        icerik.Children.Add(Ui.Kart(Ui.Dikey(10, mamulTablo, Ui.UstBaslik("Sevkiyatlar"), sevkTablo, Ui.UstBaslik("Etkilenen müşteriler"), musteriTablo), "İleri izleme"));
 
-        var sonuc = new SayfaIcerigi(gelen) { AltBaslik = coz.Baslik };
+        var sonuc = new SayfaIcerigi(icerik) { AltBaslik = coz.Baslik };
         sonuc.Aksiyonlar.Add(Ui.Buton("İzlenebilirlik raporu (A4)", "hayalet", "yazdir", () => Rapor(app, coz.Baslik, geriAgac, ileri)));
         return sonuc;
     }

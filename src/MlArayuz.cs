@@ -21,9 +21,9 @@ namespace MandiraLot
         /// </summary>
         public static FrameworkElement Ilerleme(int gecen, int min, int hedef, double genislik = 0)
         {
-            var (oran, renk, kalan) = Ml.Ilerleme(gecen, min, hedef);
-            var cubuk = Ui.IlerlemeCubugu(oran, renk == "gri" ? "gri" : renk, 8);
-            cubuk.ToolTip = $"{gecen} / {kalan} gün";
+            var (oran, renk, hedefGun) = Ml.Ilerleme(gecen, min, hedef);
+            var cubuk = Ui.IlerlemeCubugu(oran, renk, 8);
+            cubuk.ToolTip = $"{gecen} / {hedefGun} gün";
             cubuk.VerticalAlignment = VerticalAlignment.Center;
             cubuk.MinWidth = 80;
             if (genislik > 0) cubuk.Width = genislik;
@@ -130,7 +130,7 @@ namespace MandiraLot
         /// <summary>Müşteri özeti: bakiye, risk kullanımı, son tahsilat + giden lotlar bağlantısı.</summary>
         public static object MusteriDetay(Kayit m, Uygulama app)
         {
-            decimal bal = Ml.MusteriBakiye(app, m.Id);
+            decimal bakiye = Ml.MusteriBakiye(app, m.Id);
             decimal limit = m.Ondalik("risk_limiti");
             var tah = app.Db.Satir(
                 "SELECT `tarih`, `tutar` FROM `cari_hareket` WHERE `musteri_id` = ? AND `tur` = 'tahsilat' ORDER BY `tarih` DESC, `id` DESC LIMIT 1",
@@ -138,11 +138,11 @@ namespace MandiraLot
             var yig = Ui.Dikey(10,
                 Ui.Izgara(new UIElement[]
                 {
-                    Ui.Istatistik("Bakiye", CY.Veri.Tr.ParaBicim(bal), "cuzdan", bal > 0 ? "turuncu" : "yesil",
-                        bal > 0 ? "Müşterinin borcu" : "Alacak yok"),
+                    Ui.Istatistik("Bakiye", CY.Veri.Tr.ParaBicim(bakiye), "cuzdan", bakiye > 0 ? "turuncu" : "yesil",
+                        bakiye > 0 ? "Müşterinin borcu" : "Alacak yok"),
                     Ui.Istatistik("Risk kullanımı",
-                        limit > 0 ? "%" + Ml.L(bal / limit * 100, 0) : "Limit yok", "kalkan",
-                        limit > 0 && bal > limit ? "kirmizi" : "mavi",
+                        limit > 0 ? "%" + Ml.L(bakiye / limit * 100, 0) : "Limit yok", "kalkan",
+                        limit > 0 && bakiye > limit ? "kirmizi" : "mavi",
                         limit > 0 ? "Limit " + CY.Veri.Tr.ParaBicim(limit) : null),
                     Ui.Istatistik("Son tahsilat", tah != null ? CY.Veri.Tr.TarihBicim(tah["tarih"]) : "—", "para",
                         "yesil", tah != null ? CY.Veri.Tr.ParaBicim(tah["tutar"]) : null),

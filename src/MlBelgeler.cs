@@ -83,7 +83,7 @@ public static class MlBelgeler
             ("Ad soyad", K(((uretici?.Metin("kod") ?? "") + " " + (uretici?.Metin("ad_soyad") ?? "")).Trim())),
             ("TCKN / VKN", uretici?.Metin("tckn_vkn")),
             ("Köy / ilçe", K(((uretici?.Metin("koy_mahalle") ?? "") + " / " + (uretici?.Metin("ilce") ?? "")).Trim(new[] { ' ', '/' }))),
-            ("IBAN", (kayit.Metin("iban") is { Length: > 0 } i ? i : uretici?.Metin("iban")))
+            ("IBAN", (kayit.Metin("iban") is { Length: > 0 } iban ? iban : uretici?.Metin("iban")))
         })), sag => sag.Kutu("Hakediş", x => x.TanimTablosu(new[] {
             ("Hakediş no", kayit.Metin("no") + " (" + durum + ")"),
             ("Dönem", kayit.Metin("donem") + " · " + Tr.TarihBicim(kayit["baslangic"]) + " – " + Tr.TarihBicim(kayit["bitis"])),

@@ -105,12 +105,12 @@ public static class MlRaporlar
         var tarife = Ml.TarifeBul(app, "inek", bit);
         if (tarife != null && tarife.Tam("shs_esik_1") > 0) esik = tarife.Tam("shs_esik_1");
 
-        var x = new Dictionary<long, KarneVerisi>();
+        var karneler = new Dictionary<long, KarneVerisi>();
         foreach (var r in app.Db.Satirlar(
             "SELECT k.*, t.`tarih` AS t_tarih FROM `sut_kabul_kalem` k JOIN `sut_kabul` t ON t.`id` = k.`sut_kabul_id` WHERE t.`tarih` >= ? AND t.`tarih` <= ?", bas, bit))
         {
             long uid = r.Tam("uretici_id");
-            if (!x.TryGetValue(uid, out var o)) x[uid] = o = new KarneVerisi();
+            if (!karneler.TryGetValue(uid, out var o)) karneler[uid] = o = new KarneVerisi();
             // N counts every line, rejected ones too, so the reject rate is Ret / N; antibiotic
             // positives are counted before the reject check so rejected milk still shows them.
             o.N++;
@@ -132,7 +132,7 @@ public static class MlRaporlar
         }
         // Sorted by accepted litres, largest supplier first; onTikla indexes this same list, so
         // the table rows must keep this order.
-        var sirali = x.OrderByDescending(kv => kv.Value.L).ToList();
+        var sirali = karneler.OrderByDescending(kv => kv.Value.L).ToList();
 
         var satirlar = sirali.Select(kv =>
         {
@@ -177,7 +177,7 @@ public static class MlRaporlar
 
         var lotlar = app.Db.Satirlar(
             "SELECT * FROM `mamul_lot` WHERE `kalan_adet` > 0 AND `durum` IN ('satista','blokeli','karantina') ORDER BY `skt` ASC");
-        var vs = new List<object[]>();
+        var satirlar = new List<object[]>();
         foreach (var l in lotlar)
         {
             int gun = Ml.GunFark(bugun, l["skt"]);
@@ -190,7 +190,7 @@ public static class MlRaporlar
             ozet[anah] = (o.Kg + l.Ondalik("kalan_kg"), o.Deger + deger, o.Adet + 1);
 
             var raf = Ml.RafOmruYuzde(app, l);
-            vs.Add([l.Metin("lot_no"), app.GorunumAdi("urun", l.Tam("urun_id")),
+            satirlar.Add([l.Metin("lot_no"), app.GorunumAdi("urun", l.Tam("urun_id")),
                 Cevir.Bos(l["depo_oda_id"]) ? "—" : app.GorunumAdi("depo_oda", l.Tam("depo_oda_id")),
                 l.Tam("kalan_adet").ToString(Inv), Ml.L(l["kalan_kg"], 1), Tr.TarihBicim(l["skt"]),
                 Ui.Rozet(gun < 0 ? "geçti" : gun + " gün", gun < 0 ? "kirmizi" : gun <= 15 ? "turuncu" : "yesil", true),
@@ -202,7 +202,7 @@ public static class MlRaporlar
 
         var tablo = Ui.Tablo(new TabloSutunu[] { new("Lot", WidthChars: "Auto"), new("Ürün", WidthChars: "2*"),
             new("Depo", WidthChars: "1.4*"), "Adet:sag", "Kg:sag", "SKT / TETT", "Kalan:sag", "Raf ömrü:sag", "Stok değeri:sag" },
-            vs, onTikla: i => Gezgin.Ac("mamul_lot", lotlar[i].Id), emptyText: "Stokta mamul yok.");
+            satirlar, onTikla: i => Gezgin.Ac("mamul_lot", lotlar[i].Id), emptyText: "Stokta mamul yok.");
 
         return Ui.Dikey(16,
             Ui.Izgara(ozetIz, 5),

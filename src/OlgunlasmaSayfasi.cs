@@ -60,7 +60,7 @@ public static class OlgunlasmaSayfasi
         foreach (var oda in odalar)
         {
             var odaId = oda.Tam("id");
-            var ekip = partiler.GetValueOrDefault(odaId) ?? [];
+            var odaPartileri = partiler.GetValueOrDefault(odaId) ?? [];
             var ek = new WrapPanel();
             if (odaId != 0)
             {
@@ -102,7 +102,7 @@ public static class OlgunlasmaSayfasi
             var satirlar = new List<object[]>();
             var girdiler = new List<Girdi>();
             var odaKg = 0m;
-            foreach (var p in ekip)
+            foreach (var p in odaPartileri)
             {
                 var urun = Ml.Satir(app, "urun", p["urun_id"]);
                 if (urun is null)
@@ -112,8 +112,8 @@ public static class OlgunlasmaSayfasi
 
                 // This is the weight still in the room, i.e. batch kg minus what has already been
                 // packed. It feeds both the room total and the page total.
-                var giden = Ml.PartiKg(p) - p.Ondalik("paketlenen_kg");
-                odaKg += giden;
+                var kalanKg = Ml.PartiKg(p) - p.Ondalik("paketlenen_kg");
+                odaKg += kalanKg;
                 var minGun = Ml.MinGun(urun);
                 // Days since ripening began. A batch with no start date counts as day 0.
                 var gun = Cevir.Bos(p["olgunlasma_bas"]) ? 0 : Ml.GunFark(p["olgunlasma_bas"], bugun);
@@ -156,10 +156,10 @@ public static class OlgunlasmaSayfasi
                             : null);
                 }
 
-                var girEk = p.Ondalik("fire_yuzde");
+                var fireYuzde = p.Ondalik("fire_yuzde");
                 // The loss warning is raised only when the product has a positive target. A target
                 // of 0 means no limit.
-                var fireUyari = urun.Ondalik("hedef_fire") > 0 && girEk > urun.Ondalik("hedef_fire");
+                var fireUyari = urun.Ondalik("hedef_fire") > 0 && fireYuzde > urun.Ondalik("hedef_fire");
                 var kgAlan = Ui.Sayi(null, null, 1, null, false);
                 kgAlan.SabitBasamak = false;
                 kgAlan.Width = 96;
@@ -195,7 +195,7 @@ public static class OlgunlasmaSayfasi
                     Ml.L(p["cikan_yas_kg"], 1),
                     kgAlan,
                     p.Ondalik("son_tartim_kg") > 0
-                    ? Ui.Rozet("%" + Ml.L(girEk, 1), fireUyari ? "kirmizi" : "yesil", true)
+                    ? Ui.Rozet("%" + Ml.L(fireYuzde, 1), fireUyari ? "kirmizi" : "yesil", true)
                     : (object)"—",
                     tuzHucre,
                     eylem
@@ -221,9 +221,8 @@ public static class OlgunlasmaSayfasi
             sicaklik.Width = 110;
             var duzeltici = Ui.Metin(null, null, "Limit dışıysa düzeltici faaliyet");
             duzeltici.Width = 300;
-            var odaId2 = odaId;
             var kaydetBtn = Ui.Buton("Tartım / ölçümleri kaydet", "ana", "kaydet",
-                () => TartimKaydet(app, b, odaId2, girdiler, sicaklik.Deger, duzeltici.Deger));
+                () => TartimKaydet(app, b, odaId, girdiler, sicaklik.Deger, duzeltici.Deger));
             UIElement altEylem;
             if (odaId != 0)
             {
@@ -262,9 +261,9 @@ public static class OlgunlasmaSayfasi
             Ui.Istatistik("Paketlenebilir parti", paketlenebilir.ToString(Inv), "kutu", "yesil")
         ]);
         var panel = Ui.Dikey(16, ozet);
-        foreach (var satir in bloklar)
+        foreach (var blok in bloklar)
         {
-            panel.Children.Add(satir);
+            panel.Children.Add(blok);
         }
 
         // Example of the loss formula: 100 kg entered and 88 kg now gives a loss of (100 − 88) /

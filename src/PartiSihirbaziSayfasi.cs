@@ -21,7 +21,7 @@ public static class PartiSihirbaziSayfasi
     /// Accepts one or two hour digits and exactly two minute digits; the range of the values is not
     /// checked, so 99:99 passes.
     /// </summary>
-    internal static string eb(string s) { return Regex.IsMatch(Ml.Metin(s), @"^\d{1,2}:\d{2}$") ? Ml.Metin(s) : null; }
+    internal static string SaatVeyaNull(string s) { return Regex.IsMatch(Ml.Metin(s), @"^\d{1,2}:\d{2}$") ? Ml.Metin(s) : null; }
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
@@ -70,12 +70,12 @@ public static class PartiSihirbaziSayfasi
             int yas = Ml.GunFark(tank["tarih"], Ml.Bugun());
             var gir = Ui.Sayi(null, o, 1); gir.SabitBasamak = false; gir.Width = 110;
             tankGirdileri[tid] = gir; tankIdler.Add(tid);
-            var soku = new System.Windows.Controls.WrapPanel();
-            soku.Children.Add(Ui.Yazi(Tr.TarihBicim(tank["tarih"]) + " " + (tank.Metin("vardiya") == "aksam" ? "akşam" : "sabah") + " ", false, 13));
+            var kabulHucresi = new System.Windows.Controls.WrapPanel();
+            kabulHucresi.Children.Add(Ui.Yazi(Tr.TarihBicim(tank["tarih"]) + " " + (tank.Metin("vardiya") == "aksam" ? "akşam" : "sabah") + " ", false, 13));
             // Tanks one day old get a yellow badge and those two days or older a red one, measured
             // against today rather than the production date.
-            if (yas >= 1) soku.Children.Add(Ui.Rozet(yas + " gün", yas >= 2 ? "kirmizi" : "sari", true));
-            tankSatirlari.Add(new object[]{ Ui.Baglanti(tank.Metin("tank_lot_no"), () => Gezgin.Ac("sut_kabul", tid)), soku, Ml.Turler.GetValueOrDefault(tank.Metin("hayvan_turu"), string.Empty), Ml.L(tank["kalan_litre"]), Ml.Yuzde(tank["ort_yag"]), Tr.SayiBicim(tank.Ondalik("ort_birim_fiyat"), 4), gir });
+            if (yas >= 1) kabulHucresi.Children.Add(Ui.Rozet(yas + " gün", yas >= 2 ? "kirmizi" : "sari", true));
+            tankSatirlari.Add(new object[]{ Ui.Baglanti(tank.Metin("tank_lot_no"), () => Gezgin.Ac("sut_kabul", tid)), kabulHucresi, Ml.Turler.GetValueOrDefault(tank.Metin("hayvan_turu"), string.Empty), Ml.L(tank["kalan_litre"]), Ml.Yuzde(tank["ort_yag"]), Tr.SayiBicim(tank.Ondalik("ort_birim_fiyat"), 4), gir });
         }
         string turBilgi = urun.Metin("sut_turu") == "karisik" ? ("Karışım: " + (urun.Metin("sut_karisim") is { Length: > 0 } km ? km : "tanımsız")) : (Ml.Turler.GetValueOrDefault(urun.Metin("sut_turu"), string.Empty) + " sütü (başka tür seçilemez)");
         var dagitimYazi = Ui.Ipucu(string.Empty);
@@ -89,7 +89,7 @@ public static class PartiSihirbaziSayfasi
 
         // Girdiler: reçete satırları + iki ek satır; lotlar SKT sırasıyla gelir
         var girdiSatirlari = new List<GirdiSatiri>();
-        var pkSatirlari = new List<object[]>();
+        var girdiTabloSatirlari = new List<object[]>();
         foreach (var o in girdiOnerisi)
         {
             var ls = o.Lotlar.Select(l => new SecimOgesi(l.Id.ToString(Inv), (l.Metin("tedarikci_lot_no") is { Length: > 0 } tl ? tl : l.Metin("lot_kayit_no")) + " · " + l.Metin("girdi_adi") + " · kalan " + Tr.SayiKisa(l["kalan_miktar"]) + " " + l.Metin("birim") + (Cevir.Bos(l["skt"]) ? "" : " · SKT " + Tr.TarihBicim(l["skt"])))).ToList();
@@ -97,7 +97,7 @@ public static class PartiSihirbaziSayfasi
             sec.MinWidth = 260;
             var mik = Ui.Sayi(null, o.Miktar, 3); mik.SabitBasamak = false; mik.Width = 110;
             girdiSatirlari.Add(new GirdiSatiri(sec, mik));
-            pkSatirlari.Add(new object[]{ o.Ad, Tr.SayiKisa(o.Miktar) + " " + o.Birim, sec, mik });
+            girdiTabloSatirlari.Add(new object[]{ o.Ad, Tr.SayiKisa(o.Miktar) + " " + o.Birim, sec, mik });
         }
         // The two extra rows choose from every in-use, unexpired lot with stock left, not only lots
         // from the recipe, so any ingredient can be added.
@@ -106,9 +106,9 @@ public static class PartiSihirbaziSayfasi
             var sec = Ui.Secim(null, girdiSecenekleri, null, "Girdi lotu seçin…", false); sec.MinWidth = 260;
             var mik = Ui.Sayi(null, null, 3); mik.SabitBasamak = false; mik.Width = 110;
             girdiSatirlari.Add(new GirdiSatiri(sec, mik));
-            var gironce = Ui.Yazi("Ek girdi", true, 13, italik: true); pkSatirlari.Add(new object[]{ gironce, "—", sec, mik });
+            girdiTabloSatirlari.Add(new object[]{ Ui.Yazi("Ek girdi", true, 13, italik: true), "—", sec, mik });
         }
-        var girdiTablo = Ui.Kart(Ui.Dikey(8, Ui.Tablo(new[] { new TabloSutunu("Girdi", false, "Auto"), new TabloSutunu("Reçete önerisi", false, "Auto"), new TabloSutunu("Lot (SKT sırasıyla)", false, "3*"), new TabloSutunu("Kullanılan", false, "Auto") }, pkSatirlari, null, null, "Kayıt bulunamadı.", true, null, true), Ui.Ipucu("Miktarlar ürün kartındaki 100 L reçetesinden (miktar × litre / 100). SKT'si geçmiş, karantinadaki ya da tükenen lot listelenmez.")), "3 · Girdi lotları");
+        var girdiTablo = Ui.Kart(Ui.Dikey(8, Ui.Tablo(new[] { new TabloSutunu("Girdi", false, "Auto"), new TabloSutunu("Reçete önerisi", false, "Auto"), new TabloSutunu("Lot (SKT sırasıyla)", false, "3*"), new TabloSutunu("Kullanılan", false, "Auto") }, girdiTabloSatirlari, null, null, "Kayıt bulunamadı.", true, null, true), Ui.Ipucu("Miktarlar ürün kartındaki 100 L reçetesinden (miktar × litre / 100). SKT'si geçmiş, karantinadaki ya da tükenen lot listelenmez.")), "3 · Girdi lotları");
 
         // Proses kaydı
         var odalar = app.Db.Satirlar("SELECT `id`, `kod`, `ad` FROM `depo_oda` WHERE `aktif` = 1 AND `tur` IN ('salamura_odasi','olgunlasma_odasi','soguk_depo') ORDER BY `kod`");
@@ -119,7 +119,7 @@ public static class PartiSihirbaziSayfasi
         var cikan = Ui.Sayi("Çıkan yaş ürün (kg)", null, 1); var kalip = Ui.Sayi("Kalıp / teneke adedi", null, 0, min: 0); var pas = Ui.Sayi("Peynir altı suyu (L)", null, 1);
         var oda = Ui.Secim("Olgunlaşma / salamura odası", odalar.Select(x => new SecimOgesi(x.Id.ToString(Inv), x.Metin("kod") + " " + x.Metin("ad"))), null, "—");
         var raf = Ui.Metin("Raf / konum"); var @not = Ui.Metin("Not");
-        foreach (var qy in new[] { pastSic, mayaSic, cikan, pas }) qy.SabitBasamak = false;
+        foreach (var alan in new[] { pastSic, mayaSic, cikan, pas }) alan.SabitBasamak = false;
         var ceyrek = AlanGenisligi.Ceyrek;
         var proses = Ui.Kart(Ui.Form(new (System.Windows.UIElement, AlanGenisligi)[] {
             (pastorize, ceyrek), (pastSic, ceyrek), (pastSure, ceyrek), (mayaSaat, ceyrek), (mayaSic, ceyrek), (pihti, ceyrek),
@@ -128,8 +128,8 @@ public static class PartiSihirbaziSayfasi
         Kayit PartiSatiri() => new Kayit
         {
             ["tarih"] = tarih, ["urun_id"] = urun.Id, ["pastorize"] = pastorize.Deger != false ? 1L : 0L, ["past_sicaklik"] = pastSic.Deger,
-            ["past_sure_sn"] = (long?)pastSure.Deger, ["mayalama_saati"] = eb(mayaSaat.Deger), ["mayalama_sicaklik"] = mayaSic.Deger,
-            ["pihti_kesim"] = eb(pihti.Deger), ["cikan_yas_kg"] = cikan.Deger, ["kalip_adedi"] = (long?)kalip.Deger, ["pas_litre"] = pas.Deger,
+            ["past_sure_sn"] = (long?)pastSure.Deger, ["mayalama_saati"] = SaatVeyaNull(mayaSaat.Deger), ["mayalama_sicaklik"] = mayaSic.Deger,
+            ["pihti_kesim"] = SaatVeyaNull(pihti.Deger), ["cikan_yas_kg"] = cikan.Deger, ["kalip_adedi"] = (long?)kalip.Deger, ["pas_litre"] = pas.Deger,
             ["depo_oda_id"] = string.IsNullOrEmpty(oda.SeciliDeger) ? null : (object)Cevir.Tam(oda.SeciliDeger),
             ["raf_konum"] = string.IsNullOrWhiteSpace(raf.Deger) ? null : raf.Deger.Trim(),
             ["not"] = string.IsNullOrWhiteSpace(@not.Deger) ? null : @not.Deger.Trim(),
@@ -157,7 +157,7 @@ public static class PartiSihirbaziSayfasi
         }
 
         var onizleme = new System.Windows.Controls.Border { Visibility = System.Windows.Visibility.Collapsed };
-        var alanlar = Ui.Yatay(8, Ui.Buton("Önizle (randıman ve maliyet)", "ikincil", "hesap", () =>
+        var dugmeler = Ui.Yatay(8, Ui.Buton("Önizle (randıman ve maliyet)", "ikincil", "hesap", () =>
         {
             onizleme.Visibility = System.Windows.Visibility.Visible;
             try
@@ -176,13 +176,13 @@ public static class PartiSihirbaziSayfasi
                 decimal esik = app.SektorAyarOndalik("randiman_sapma_esigi", 8m);
                 // The deviation comes from the calculation and may be null; the tile turns red
                 // only when its absolute value exceeds the threshold, which defaults to 8.
-                var rSapManti = p.OndalikVeyaNull("randiman_sapma");
+                var sapma = p.OndalikVeyaNull("randiman_sapma");
                 var panel = Ui.Dikey(12,
                     Cevir.Bos(p["uyarilar"]) ? null : Ui.Uyari(p.Metin("uyarilar")),
                     p.Tam("haccp_uygun") == 0 ? Ui.Uyari("Pastörizasyon koşulu sağlanmıyor: parti kaydedilirse UYGUNSUZ olur ve paketlenemez.", "hata") : null,
                     Ui.DengeliIzgara(new System.Windows.UIElement[] {
                         Ui.Istatistik("Süt", Ml.L(p["kullanilan_sut_litre"], 0) + " L", "sut", "mavi", p["ort_yag"] is not null ? "Ort. yağ %" + Ml.L(p["ort_yag"], 2) : null),
-                        Ui.Istatistik("Randıman", randiman > 0 ? Ml.L(randiman, 2) + " L/kg" : "Çıkan kg girilmedi", "olcu", rSapManti is { } r && Math.Abs(r) > esik ? "kirmizi" : "yesil", "Hedef " + Ml.L(urun["hedef_randiman"], 2) + (rSapManti is { } r2 ? " · sapma %" + Ml.L(r2, 1) : string.Empty)),
+                        Ui.Istatistik("Randıman", randiman > 0 ? Ml.L(randiman, 2) + " L/kg" : "Çıkan kg girilmedi", "olcu", sapma is { } r && Math.Abs(r) > esik ? "kirmizi" : "yesil", "Hedef " + Ml.L(urun["hedef_randiman"], 2) + (sapma is { } r2 ? " · sapma %" + Ml.L(r2, 1) : string.Empty)),
                         Ui.Istatistik("Toplam maliyet", Tr.ParaBicim(toplam, "₺"), "hesap", "turuncu", "Süt " + Tr.ParaBicim(p["sut_maliyeti"], "₺") + " + girdi " + Tr.ParaBicim(p["girdi_maliyeti"], "₺") + " + genel " + Tr.ParaBicim(p["genel_gider"], "₺") + " − PAS " + Tr.ParaBicim(p["yan_urun_geliri"], "₺")),
                         Ui.Istatistik("Yaş kg maliyeti", cikanKg > 0 ? Tr.ParaBicim(toplam / cikanKg, "₺") : "—", "para", "mor") }, 4, 16, 200),
                     Ui.Ipucu("En erken paketleme: " + (Cevir.Bos(p["min_bitis"]) ? "—" : Tr.TarihBicim(p["min_bitis"])) + (!Cevir.Bos(urun["cig_sutten"]) ? " (çiğ süt: en az 60 gün)" : string.Empty) + " · planlanan bitiş: " + (Cevir.Bos(p["planlanan_bitis"]) ? "—" : Tr.TarihBicim(p["planlanan_bitis"]))));
@@ -206,7 +206,7 @@ public static class PartiSihirbaziSayfasi
             KayitIslemleri.Duyur("uretim_partisi", id); KayitIslemleri.Duyur("sut_kabul", 0); Gezgin.Ac("uretim_partisi", id);
         }));
 
-        return new SayfaIcerigi(Ui.Dikey(16, secim, onizleme, tankTablo, girdiTablo, proses, alanlar), null) { AltBaslik = urun.Metin("ad") + " · " + Ml.L(litre, 0) + " L süt · " + Tr.TarihBicim(tarih) };
+        return new SayfaIcerigi(Ui.Dikey(16, secim, onizleme, tankTablo, girdiTablo, proses, dugmeler), null) { AltBaslik = urun.Metin("ad") + " · " + Ml.L(litre, 0) + " L süt · " + Tr.TarihBicim(tarih) };
     }
 
     /// <summary>
