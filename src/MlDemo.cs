@@ -14,20 +14,19 @@ public static class MlDemo
     /// callee would land on a copy and be lost to Calistir.
     /// </summary>
     private static string D(int n, ref Ortam ortam) => TarihEkle(ortam.bugun, n);
-    private static long Ekle(string v, Kayit d, List<Kayit>? kalem, ref Ortam ortam)
-        => ortam.app.Kaydet(v, d, null, kalem, ortam.s);
-    private static void Guncelle(string v, Kayit d, long id, ref Ortam ortam)
-        => ortam.app.Kaydet(v, d, id, null, ortam.s);
+    private static long Ekle(string tablo, Kayit kayit, List<Kayit>? kalem, ref Ortam ortam)
+        => ortam.app.Kaydet(tablo, kayit, null, kalem, ortam.secenek);
+    private static void Guncelle(string tablo, Kayit kayit, long id, ref Ortam ortam)
+        => ortam.app.Kaydet(tablo, kayit, id, null, ortam.secenek);
 
     public static void Yukle(Uygulama app)
     {
         var oncekiKullanici = app.Kimlik.Kullanici;
-        var kimlik = app.Kimlik;
         // If no administrator row exists yet, a transient record with a null id and the
         // administrator role is used, so the seed can run on an empty user table.
         var kurulum = app.Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `rol` = 'yonetici' ORDER BY `id` LIMIT 1")
                       ?? new Kayit { ["id"] = null, ["rol"] = "yonetici", ["ad"] = "Kurulum" };
-        kimlik.OturumAc(kurulum);
+        app.Kimlik.OturumAc(kurulum);
         // The previous identity is restored in the finally block, so a failure halfway through
         // seeding still leaves the caller's session as it was before.
         try { Calistir(app); }
@@ -36,7 +35,7 @@ public static class MlDemo
 
     private static void Calistir(Uygulama app)
     {
-        Ortam ortam = new() { app = app, bugun = Tr.Bugun(), s = KaydetSecenek.SessizSecenek };
+        Ortam ortam = new() { app = app, bugun = Tr.Bugun(), secenek = KaydetSecenek.SessizSecenek };
 
         #region Firma ve kullanıcılar
         foreach (var (anahtar, deger) in new (string, string)[]
@@ -96,7 +95,7 @@ public static class MlDemo
         #region Depo odaları
         // Room codes are matched exactly, with no culture or case folding.
         ortam.oda = new(StringComparer.Ordinal);
-        foreach (var (kod, ad, tur, min, hedef, nMin, nMax, (kap, periyot)) in new[]
+        foreach (var (kod, ad, tur, min, max, nMin, nMax, (kap, periyot)) in new[]
         {
             ("SAL-1", "Salamura odası (teneke beyaz peynir)", "salamura_odasi", 2m, 6m, (decimal?)85, (decimal?)95, (12000m, 8L)),
             ("OLG-1", "Olgunlaşma odası (tulum / kaşar)", "olgunlasma_odasi", 8m, 12m, (decimal?)80, (decimal?)90, (6000m, 8L)),
@@ -107,7 +106,7 @@ public static class MlDemo
             {
                 ["kod"] = kod, ["ad"] = ad, ["tur"] = tur,
                 ["arac_plaka"] = tur == "arac" ? "16 MKP 245" : null,
-                ["hedef_sicaklik_min"] = min, ["hedef_sicaklik_max"] = hedef,
+                ["hedef_sicaklik_min"] = min, ["hedef_sicaklik_max"] = max,
                 ["hedef_nem_min"] = nMin, ["hedef_nem_max"] = nMax,
                 ["kapasite_kg"] = kap, ["olcum_periyodu_saat"] = periyot,
                 ["aktif"] = 1,
@@ -145,7 +144,7 @@ public static class MlDemo
                 new decimal[4], "869123450006", "SD-1"),
         })
         {
-            long uid = Ekle("urun", new Kayit
+            long urunId = Ekle("urun", new Kayit
             {
                 ["kod"] = kod, ["ad"] = ad, ["kategori"] = kat, ["sut_turu"] = sut, ["sut_karisim"] = karisim,
                 ["cig_sutten"] = cig ? 1 : 0, ["ambalaj"] = amb, ["paket_kg"] = paket, ["satis_birimi"] = birim,
@@ -156,7 +155,7 @@ public static class MlDemo
                 ["recete_maya_ml"] = recete[0], ["recete_kultur_g"] = recete[1], ["recete_cacl2_g"] = recete[2], ["recete_tuz_kg"] = recete[3],
                 ["aktif"] = 1,
             }, null, ref ortam);
-            ortam.urun[kod] = Satir(ortam.app, "urun", uid)!;
+            ortam.urun[kod] = Satir(ortam.app, "urun", urunId)!;
             ortam.urunOda[kod] = odaKod;
         }
         // The same product rows, keyed by database id for lookups from batch and lot rows.
@@ -164,7 +163,7 @@ public static class MlDemo
         #endregion
 
         #region Ambalaj ve girdi lotları
-        ortam.gl = new(StringComparer.Ordinal);
+        ortam.girdiLot = new(StringComparer.Ordinal);
         foreach (var (kod, ad, tur, birim, firma, lot, ayOnce, (son, alindi, fiyat, durum)) in new[]
         {
             ("maya1", "Peynir mayası (sıvı, 1/10000)", "maya", "ml", "Anadolu Maya San.", "MY-2607-031", -110, ((int?)25, 2000m, 0.72m, "kullanimda")),
@@ -182,7 +181,7 @@ public static class MlDemo
         })
         {
             // Lots without a shelf-life offset are stored with a null expiry date.
-            ortam.gl[kod] = Ekle("girdi_lot", new Kayit
+            ortam.girdiLot[kod] = Ekle("girdi_lot", new Kayit
             {
                 ["girdi_adi"] = ad, ["tur"] = tur, ["birim"] = birim, ["tedarikci"] = firma, ["tedarikci_lot_no"] = lot,
                 ["fatura_no"] = "FTR" + Demo.Sayi(100000, 999999).ToString(Inv),
@@ -288,12 +287,12 @@ public static class MlDemo
 
         // Sheep and goat milk arrives by tanker only on these days. They line up with the tulum
         // batches planned for those days.
-        var sira25 = new[] { -96, -94, -92, -90, -88, -52, -51, -50 };
+        var tankerGunleri = new[] { -96, -94, -92, -90, -88, -52, -51, -50 };
         // Days run from oldest to today, and each day's milk intake is written before that day's
         // production. Batches can only draw from tanks that already exist.
         for (int d = -96; d <= 0; d++)
         {
-            if (sira25.Contains(d))
+            if (tankerGunleri.Contains(d))
             {
                 var ekKoyun = new Kayit { ["guzergah"] = "Yayla güzergâhı", ["arac_plaka"] = "16 ADR 482" };
                 if (d == -51)
@@ -324,7 +323,7 @@ public static class MlDemo
             {
                 ["cig_satis_litre"] = Yuvarla(eski.Ondalik("cig_satis_litre") + eski.Ondalik("kalan_litre"), 1),
                 ["aciklama"] = "Artan süt komşu mandıraya çiğ süt olarak satıldı.",
-            }, eski.Id, null, ortam.s);
+            }, eski.Id, null, ortam.secenek);
         #endregion
 
         #region Olgunlaşma takibi (tartım ve salamura kontrolü)
@@ -417,7 +416,7 @@ public static class MlDemo
         #endregion
 
         #region Sevkiyatlar, iadeler ve tahsilatlar
-        var hedefParti = new Dictionary<string, (int Min, int Max)>(StringComparer.Ordinal)
+        var adetAraligi = new Dictionary<string, (int Min, int Max)>(StringComparer.Ordinal)
         {
             ["BP17"] = (2, 6), ["BP500"] = (20, 60), ["KS500"] = (15, 40),
             ["TUL"] = (4, 10), ["YG3"] = (10, 26), ["TY500"] = (8, 16),
@@ -450,7 +449,7 @@ public static class MlDemo
             foreach (var l in secilen)
             {
                 var u = urun[l.Tam("urun_id")];
-                var (min, max) = hedefParti[u.Metin("kod")];
+                var (min, max) = adetAraligi[u.Metin("kod")];
                 // The quantity never exceeds what the lot still holds.
                 long adet = Math.Min(l.Tam("kalan_adet"), Demo.Sayi(min, max));
                 kalemler.Add(new Kayit
@@ -502,13 +501,13 @@ public static class MlDemo
             // Balances of 100 or less are not collected.
             if (borc <= 100m) continue;
             bool cek = i == 2; // Uludağ'dan bir çekle
-            string cekTarih = D(-(int)Demo.Sayi(0, 6), ref ortam);
+            string tahsilatTarihi = D(-(int)Demo.Sayi(0, 6), ref ortam);
             // The collection is 35–75% of the balance, rounded to whole hundreds. For example,
             // 12,345 × 0.5 = 6172.5, which becomes 6200.
             decimal tahsil = Yuvarla(borc * Demo.Ondalik(0.35m, 0.75m, 2) / 100m, 0) * 100m;
             _ = Ekle("cari_hareket", new Kayit
             {
-                ["tarih"] = cekTarih, ["taraf"] = "musteri", ["musteri_id"] = m.Id, ["tur"] = "tahsilat",
+                ["tarih"] = tahsilatTarihi, ["taraf"] = "musteri", ["musteri_id"] = m.Id, ["tur"] = "tahsilat",
                 ["tutar"] = tahsil, ["odeme_yontemi"] = cek ? "cek" : "havale_eft",
                 ["cek_vade"] = cek ? D(2, ref ortam) : null, ["plasiyer"] = uPlasiyer,
                 ["aciklama"] = cek ? "Çek no 0045821 — Halkbank" : "Havale",
@@ -527,22 +526,21 @@ public static class MlDemo
         #region Hakedişler (son 8 dönem)
         // Dönemler (önceki dönemden geriye doğru 8 adet); sonuncu dışındakiler onaylanıp ödendi, sonuncusu taslak.
         var donemler = new List<(string Bas, string Bit)>();
-        var (b0, b1) = OncekiDonem();
-        string Db0 = b0, Bit0 = b1;
+        var (donemBas, donemBit) = OncekiDonem();
         for (int i = 0; i < 8; i++)
         {
-            donemler.Add((Db0, Bit0));
+            donemler.Add((donemBas, donemBit));
             // Periods are half-months. A period starting on the 16th is preceded by the 1st–15th
             // of the same month. Otherwise the previous one runs from the 16th to the end of the
             // prior month. The slicing assumes dates in yyyy-MM-dd form.
-            if (Db0[8..] == "16") { Bit0 = Db0[..8] + "15"; Db0 = Db0[..8] + "01"; }
-            else { string e = OncekiAyBasi(Db0); Db0 = e[..8] + "16"; Bit0 = AySonu(e); }
+            if (donemBas[8..] == "16") { donemBit = donemBas[..8] + "15"; donemBas = donemBas[..8] + "01"; }
+            else { string e = OncekiAyBasi(donemBas); donemBas = e[..8] + "16"; donemBit = AySonu(e); }
         }
         // Settlements are created oldest first, so each one sees the earlier periods already
         // settled.
         donemler.Reverse(); // eskiden yeniye
 
-        int mutssb = 4100;
+        int mustahsilNo = 4100;
         for (int i = 0; i < donemler.Count; i++)
         {
             var (bas, bit) = donemler[i];
@@ -555,7 +553,7 @@ public static class MlDemo
             {
                 // Status goes through approved before paid. Both updates are saved through Kaydet.
                 Guncelle("sut_hakedis", new Kayit { ["durum"] = "onaylandi" }, hid, ref ortam);
-                Guncelle("sut_hakedis", new Kayit { ["durum"] = "odendi", ["odeme_tarihi"] = TarihEkle(bit, 5), ["e_mustahsil_durum"] = "duzenlendi", ["e_mustahsil_no"] = "EMM" + bit[..4] + (++mutssb).ToString("000000000", Inv) }, hid, ref ortam);
+                Guncelle("sut_hakedis", new Kayit { ["durum"] = "odendi", ["odeme_tarihi"] = TarihEkle(bit, 5), ["e_mustahsil_durum"] = "duzenlendi", ["e_mustahsil_no"] = "EMM" + bit[..4] + (++mustahsilNo).ToString("000000000", Inv) }, hid, ref ortam);
                 // The approval time is written straight to the table, two days after period end,
                 // so it follows the period rather than the moment of seeding.
                 ortam.app.Db.Guncelle("sut_hakedis", new Kayit { ["onay_tarihi"] = TarihEkle(bit, 2) + " 10:00:00" }, hid);
@@ -568,21 +566,21 @@ public static class MlDemo
         #region Soğutma günlüğü — son 6 gün + CIP/su/hasere/kalibrasyon/denetim
         for (int d = -5; d <= 0; d++)
         {
-            foreach (string u in new[] { "08:00:00", "16:00:00" })
+            foreach (string saat in new[] { "08:00:00", "16:00:00" })
             {
                 // Today's 16:00 reading is left out, since today is not over.
-                if (d == 0 && u == "16:00:00") continue;
+                if (d == 0 && saat == "16:00:00") continue;
                 foreach (var (odaKod, min, max) in new[] { ("SAL-1", 3.0m, 5.6m), ("OLG-1", 8.6m, 11.6m), ("SD-1", 1.0m, 3.8m) })
                 {
                     decimal deger = Demo.Ondalik(min, max, 1);
                     string? faaliyet = null;
                     // This reading is out of range but already has a corrective action, so it is
                     // stored closed.
-                    if (odaKod == "SD-1" && d == -2 && u == "16:00:00") { deger = 6.8m; faaliyet = "Kapı contası değiştirildi, kompresör servisi çağrıldı; 18:30 ölçümü 3,4 °C."; }
+                    if (odaKod == "SD-1" && d == -2 && saat == "16:00:00") { deger = 6.8m; faaliyet = "Kapı contası değiştirildi, kompresör servisi çağrıldı; 18:30 ölçümü 3,4 °C."; }
                     // Today's maturation-room reading is above range with no action taken, so it
                     // stays open.
                     if (odaKod == "OLG-1" && d == 0) deger = 13.4m;
-                    Olay(new Kayit { ["tarih_saat"] = D(d, ref ortam) + " " + u, ["kayit_turu"] = "oda_sicakligi", ["depo_oda_id"] = ortam.oda[odaKod], ["olculen_deger"] = deger, ["duzeltici_faaliyet"] = faaliyet, ["durum"] = faaliyet is null ? "acik" : "kapali" }, ref ortam);
+                    Olay(new Kayit { ["tarih_saat"] = D(d, ref ortam) + " " + saat, ["kayit_turu"] = "oda_sicakligi", ["depo_oda_id"] = ortam.oda[odaKod], ["olculen_deger"] = deger, ["duzeltici_faaliyet"] = faaliyet, ["durum"] = faaliyet is null ? "acik" : "kapali" }, ref ortam);
                 }
             }
         }
@@ -606,20 +604,20 @@ public static class MlDemo
         Olay(new Kayit { ["tarih_saat"] = D(-60, ref ortam) + " 14:00:00", ["kayit_turu"] = "geri_cagirma", ["aciklama"] = "Yıllık geri çağırma tatbikatı: seçilen teneke lotunun tüm üreticileri ve müşterileri 2 saat içinde izlendi (%100).", ["toplanan_kg"] = 0, ["durum"] = "kapali", ["kapanis_tarihi"] = D(-60, ref ortam) }, ref ortam);
 
         // Şikayet
-        var sonTenekelot = ortam.app.Db.Satir("SELECT `id`, `parti_id` FROM `mamul_lot` WHERE `urun_id` = ? ORDER BY `id` LIMIT 1", ortam.urun["BP17"].Id);
-        if (sonTenekelot is not null)
-            Olay(new Kayit { ["tarih_saat"] = D(-2, ref ortam) + " 15:20:00", ["kayit_turu"] = "musteri_sikayeti", ["mamul_lot_id"] = sonTenekelot.Id, ["parti_id"] = sonTenekelot.Tam("parti_id"), ["musteri_id"] = musteri[1].Id, ["aciklama"] = "Müşteri bir tenekede hafif kabarma bildirdi; numune alındı, laboratuvar sonucu bekleniyor.", ["durum"] = "acik" }, ref ortam);
+        var tenekeLot = ortam.app.Db.Satir("SELECT `id`, `parti_id` FROM `mamul_lot` WHERE `urun_id` = ? ORDER BY `id` LIMIT 1", ortam.urun["BP17"].Id);
+        if (tenekeLot is not null)
+            Olay(new Kayit { ["tarih_saat"] = D(-2, ref ortam) + " 15:20:00", ["kayit_turu"] = "musteri_sikayeti", ["mamul_lot_id"] = tenekeLot.Id, ["parti_id"] = tenekeLot.Tam("parti_id"), ["musteri_id"] = musteri[1].Id, ["aciklama"] = "Müşteri bir tenekede hafif kabarma bildirdi; numune alındı, laboratuvar sonucu bekleniyor.", ["durum"] = "acik" }, ref ortam);
         #endregion
     }
 
-    private sealed record UreticiBilgi(long Id, string Tur, decimal L, decimal Yag, decimal Prot, decimal Shs, bool Aksam, bool Kantar);
+    private sealed record UreticiBilgi(long Id, string Tur, decimal Litre, decimal Yag, decimal Prot, decimal Shs, bool Aksam, bool Kantar);
     private sealed record MusteriBilgi(long Id, string Odeme, decimal Isk);
 
     private struct Ortam
     {
         public string bugun;
         public Uygulama app;
-        public CY.Veri.KaydetSecenek s;
+        public CY.Veri.KaydetSecenek secenek;
         public List<(string Ad, UreticiBilgi Bilgi)> ureticiler;
         public Dictionary<string, int[]> pozitif;
         public long uSut;
@@ -628,7 +626,7 @@ public static class MlDemo
         public Dictionary<string, long> oda;
         public Dictionary<string, string> urunOda;
         public Dictionary<string, List<long>> partiler;
-        public Dictionary<string, long> gl;
+        public Dictionary<string, long> girdiLot;
         public long uKalite;
     }
 
@@ -637,13 +635,13 @@ public static class MlDemo
         var satirlar = new List<Kayit>();
         foreach (var (ad, u) in ortam.ureticiler)
         {
-            if (u.Tur != tur || u.L <= 0 || (vardiya == "aksam" && !u.Aksam)) continue;
+            if (u.Tur != tur || u.Litre <= 0 || (vardiya == "aksam" && !u.Aksam)) continue;
             // Inactive farmers are skipped. Each remaining farmer also misses about 5% of
             // deliveries.
             if (Satir(ortam.app, "uretici", u.Id)!.Metin("durum") != "aktif" || Demo.Olasilik(5)) continue; // bazı günler süt getirmez
             // Evening deliveries are 80% of the farmer's daily litres, varied by ±12% and rounded
             // to 0.1 L.
-            decimal litre = Yuvarla(u.L * (vardiya == "aksam" ? 0.8m : 1m) * Demo.Ondalik(0.88m, 1.12m, 3), 1);
+            decimal litre = Yuvarla(u.Litre * (vardiya == "aksam" ? 0.8m : 1m) * Demo.Ondalik(0.88m, 1.12m, 3), 1);
             satirlar.Add(new Kayit
             {
                 ["uretici_id"] = u.Id,
@@ -732,28 +730,28 @@ public static class MlDemo
                 kalemler.Add(new Kayit { ["kaynak"] = "girdi", ["girdi_lot_id"] = secili, ["miktar"] = o.Miktar });
         }
 
-        bool pastorize = u.Bool("cig_sutten");
-        bool dvsKabuk = u.Metin("kategori") is "beyaz_peynir" or "kasar" or "tulum";
-        decimal rands = ek?["_randiman"] is { } r2 ? CY.Veri.Cevir.Ondalik(r2) : Demo.Ondalik(0.965m, 1.045m, 3); // ustalık farkı
+        bool cigSutten = u.Bool("cig_sutten");
+        bool peynir = u.Metin("kategori") is "beyaz_peynir" or "kasar" or "tulum";
+        decimal randimanKatsayisi = ek?["_randiman"] is { } r2 ? CY.Veri.Cevir.Ondalik(r2) : Demo.Ondalik(0.965m, 1.045m, 3); // ustalık farkı
         // Expected wet output is litres divided by target yield times a batch-specific factor. For
         // example, 1300 L / (6.5 × 1.00) = 200 kg. A `_randiman` entry in the plan fixes the
         // factor; otherwise it is drawn from 0.965–1.045.
-        decimal cikan = Yuvarla(toplamKg / (u.Ondalik("hedef_randiman") * rands), 1);
+        decimal cikan = Yuvarla(toplamKg / (u.Ondalik("hedef_randiman") * randimanKatsayisi), 1);
 
         var baslik = new Kayit
         {
             ["tarih"] = tarih, ["urun_id"] = u.Id, ["usta"] = ortam.uUretim,
-            ["pastorize"] = pastorize ? 0 : 1,
-            ["past_sicaklik"] = pastorize ? null : Demo.Ondalik(72.6m, 75.4m, 1),
-            ["past_sure_sn"] = pastorize ? null : (long)Demo.Sayi(16, 25),
+            ["pastorize"] = cigSutten ? 0 : 1,
+            ["past_sicaklik"] = cigSutten ? null : Demo.Ondalik(72.6m, 75.4m, 1),
+            ["past_sure_sn"] = cigSutten ? null : Demo.Sayi(16, 25),
             ["mayalama_saati"] = (kod == "YG3" ? "09:" : "10:") + Demo.Sec(new[] { "10", "25", "40" }),
             ["mayalama_sicaklik"] = kod == "YG3" ? Demo.Ondalik(42.5m, 44m, 1) : Demo.Ondalik(31m, 33.5m, 1),
-            ["pihti_kesim"] = dvsKabuk ? "11:" + Demo.Sec(new[] { "05", "20", "35" }) : null,
+            ["pihti_kesim"] = peynir ? "11:" + Demo.Sec(new[] { "05", "20", "35" }) : null,
             ["cikan_yas_kg"] = cikan,
             ["kalip_adedi"] = kod == "BP17" ? (long)Math.Floor(cikan / 12.5m) : null,
-            ["pas_litre"] = dvsKabuk ? Yuvarla(toplamKg * 0.8m, 0) : null,
+            ["pas_litre"] = peynir ? Yuvarla(toplamKg * 0.8m, 0) : null,
             ["depo_oda_id"] = ortam.oda.TryGetValue(ortam.urunOda[kod], out long odaId) ? odaId : null,
-            ["raf_konum"] = dvsKabuk ? "Raf " + Demo.Sec(new[] { "A", "B", "C" }) + Demo.Sayi(1, 6).ToString(Inv) : null,
+            ["raf_konum"] = peynir ? "Raf " + Demo.Sec(new[] { "A", "B", "C" }) + Demo.Sayi(1, 6).ToString(Inv) : null,
             ["durum"] = "uretimde",
         };
         // `_randiman` only controls the yield calculation and is kept out of the stored header.
@@ -769,7 +767,7 @@ public static class MlDemo
             // of its total, whichever is larger. For example, a 1000 L tank closes at 50 L or
             // less. Planned-litre batches never close tanks here.
             if (litre is null && k.Metin("durum") == "acik" && k.Ondalik("kalan_litre") > 0m && k.Ondalik("kalan_litre") <= Math.Max(25m, 0.05m * k.Ondalik("toplam_litre")))
-                ortam.app.Kaydet("sut_kabul", new Kayit { ["durum"] = "kapandi", ["kapanis_sayim_litre"] = 0 }, kid, null, ortam.s);
+                ortam.app.Kaydet("sut_kabul", new Kayit { ["durum"] = "kapandi", ["kapanis_sayim_litre"] = 0 }, kid, null, ortam.secenek);
         }
 
         // Batch ids are kept per product in creation order. Paketle and the quality records
@@ -801,14 +799,14 @@ public static class MlDemo
             ["adet"] = adet,
             ["net_kg"] = Yuvarla(adet * ur.Ondalik("paket_kg"), 2),
             ["depo_oda_id"] = ortam.oda["SD-1"],
-            ["ambalaj_lot_id"] = ortam.gl.TryGetValue(amb, out var gid) ? gid : null,
+            ["ambalaj_lot_id"] = ortam.girdiLot.TryGetValue(amb, out var gid) ? gid : null,
         }, null, ref ortam);
     }
 
-    private static long Olay(Kayit d, ref Ortam ortam)
+    private static long Olay(Kayit kayit, ref Ortam ortam)
     {
         // Quality records without a responsible person default to the quality user.
-        d["sorumlu"] ??= ortam.uKalite;
-        return Ekle("kalite_kaydi", d, null, ref ortam);
+        kayit["sorumlu"] ??= ortam.uKalite;
+        return Ekle("kalite_kaydi", kayit, null, ref ortam);
     }
 }

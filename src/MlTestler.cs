@@ -199,8 +199,8 @@ public static class MlTestler
             var p2 = Satir(app, "uretim_partisi", pid2);
             app.Dogrula(p2.Metin("durum") == "uygunsuz" && p2.Tam("haccp_uygun") == 0L,
                 $"65 °C pastörizasyonla parti uygunsuz olmalı, bulunan: {p2.Metin("durum")}");
-            var kq = app.Db.Satir("SELECT * FROM `kalite_kaydi` WHERE `parti_id` = ? AND `kayit_turu` = 'pastorizasyon'", pid2);
-            app.Dogrula(kq != null && kq.Tam("uygun") == 0L && kq.Metin("durum") == "acik",
+            var haccpKaydi = app.Db.Satir("SELECT * FROM `kalite_kaydi` WHERE `parti_id` = ? AND `kayit_turu` = 'pastorizasyon'", pid2);
+            app.Dogrula(haccpKaydi != null && haccpKaydi.Tam("uygun") == 0L && haccpKaydi.Metin("durum") == "acik",
                 "Uygunsuz pastörizasyon için açık HACCP kaydı oluşmalı.");
             // Uygunsuz partiden paketleme reddedilir
             app.Dogrula(Engellendi(() => app.Kaydet("mamul_lot",
@@ -230,7 +230,7 @@ public static class MlTestler
             }, Sessiz);
             var parti = Satir(app, "uretim_partisi", pid);
             // Çiğ süt ürününde en erken paketleme 60 gün sonra
-            app.Dogrula(parti.Metin("min_bitis") == Ml.TarihEkle(bugun, 60) && parti.Metin("durum") == "olgunlasiyor",
+            app.Dogrula(parti.Metin("min_bitis") == Ml.TarihEkle(bugun, Ml.CigSutGun) && parti.Metin("durum") == "olgunlasiyor",
                 $"Çiğ süt tulumunda en erken paketleme 60 gün sonra olmalı, bulunan: {parti.Metin("min_bitis")}");
             app.Dogrula(parti.Tam("haccp_uygun") == 1L, "Çiğ süt ürününde pastörizasyon aranmamalı.");
             // 60 gün kuralı: yönetici dahil hiç kimse dolmadan paketleyemez
@@ -238,14 +238,14 @@ public static class MlTestler
                 new Kayit { ["parti_id"] = pid, ["adet"] = 5, ["kilit_gerekcesi"] = "Acil sipariş" }, null, null, Sessiz), "60 gün"),
                 "Çiğ süt peyniri 60 gün dolmadan yönetici tarafından da paketlenememeli.");
             // Pastörize üründe erken paketlemeyi usta yapamaz, yönetici gerekçeyle yapar
-            var tam = app.Kaydet("sut_kabul", new Kayit { ["tarih"] = bugun, ["vardiya"] = "aksam", ["toplama"] = "koy_tanki", ["hayvan_turu"] = "inek" },
+            var inekTank = app.Kaydet("sut_kabul", new Kayit { ["tarih"] = bugun, ["vardiya"] = "aksam", ["toplama"] = "koy_tanki", ["hayvan_turu"] = "inek" },
                 null, new[] { new Kayit { ["uretici_id"] = uid, ["litre"] = 130, ["yag"] = 3.6m, ["antibiyotik"] = "negatif" } }, Sessiz);
-            var kasarli = app.Db.Satir("SELECT * FROM `urun` WHERE `kod` = 'BP17'")!;
+            var beyazPeynir = app.Db.Satir("SELECT * FROM `urun` WHERE `kod` = 'BP17'")!;
             var pid2 = app.Kaydet("uretim_partisi", new Kayit
             {
-                ["tarih"] = bugun, ["urun_id"] = kasarli.Id, ["pastorize"] = 1, ["past_sicaklik"] = 74,
+                ["tarih"] = bugun, ["urun_id"] = beyazPeynir.Id, ["pastorize"] = 1, ["past_sicaklik"] = 74,
                 ["past_sure_sn"] = 20, ["cikan_yas_kg"] = 20
-            }, null, new[] { new Kayit { ["kaynak"] = "sut", ["sut_kabul_id"] = tam, ["miktar"] = 130 } }, Sessiz);
+            }, null, new[] { new Kayit { ["kaynak"] = "sut", ["sut_kabul_id"] = inekTank, ["miktar"] = 130 } }, Sessiz);
             // With the production role, early packaging must be refused with a "yönetici" message
             // even when a reason is given.
             app.Dogrula(Engellendi(() => Rolle(app, "uretim", () =>
@@ -264,7 +264,7 @@ public static class MlTestler
             var partiS = Satir(app, "uretim_partisi", pid2);
             // Expiry is the packaging date plus the product shelf life in days. The lot number is
             // the product code, then the batch number, then the day and month of packaging.
-            app.Dogrula(lotSatir.Metin("skt") == Ml.TarihEkle(bugun, (int)kasarli.Tam("raf_omru_gun"))
+            app.Dogrula(lotSatir.Metin("skt") == Ml.TarihEkle(bugun, (int)beyazPeynir.Tam("raf_omru_gun"))
                 && lotSatir.Metin("lot_no") == "BP17-" + partiS.Metin("parti_no") + "-" + Saat.Bugun.ToString("ddMM", Ml.Inv),
                 $"SKT = paketleme + raf ömrü, lot no = ürün kodu-parti no-GGAA olmalı; bulunan {lotSatir.Metin("skt")} / {lotSatir.Metin("lot_no")}");
         });
