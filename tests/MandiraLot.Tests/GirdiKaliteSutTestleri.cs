@@ -9,7 +9,7 @@ public sealed class GirdiKaliteSutTestleri(DemoVeritabani db)
 {
     static Kayit Satir(Uygulama app, string tablo, long id) => Ml.Satir(app, tablo, id)!;
 
-    // ===== 1. Girdi lotları
+    // ===== Girdi lotları
 
     [Fact]
     public void Girdi_lotu_kullanilani_ve_kalani_turetir_durumu_cevirir_kullanilan_lot_silinmez()
@@ -17,22 +17,22 @@ public sealed class GirdiKaliteSutTestleri(DemoVeritabani db)
         db.GeriAlarak(app =>
         {
             var id = app.Db.DegerTam("SELECT `id` FROM `girdi_lot` WHERE `durum` = 'kullanimda' AND `kullanilan` > 0 ORDER BY `id` LIMIT 1");
-            var kul = Ml.GirdiKullanilan(app, id);
-            Assert.True(kul > 0);
+            var kullanilan = Ml.GirdiKullanilan(app, id);
+            Assert.True(kullanilan > 0);
 
             // İstemcinin gönderdiği kullanılan/kalan yok sayılır; kalan sıfıra inince lot tükenir.
-            app.Kaydet("girdi_lot", new Kayit { ["miktar"] = kul, ["kullanilan"] = 0, ["kalan_miktar"] = 999 }, id);
+            app.Kaydet("girdi_lot", new Kayit { ["miktar"] = kullanilan, ["kullanilan"] = 0, ["kalan_miktar"] = 999 }, id);
             var g = Satir(app, "girdi_lot", id);
-            Assert.Equal(Ml.Yuvarla(kul, 3), g.Ondalik("kullanilan"));
+            Assert.Equal(Ml.Yuvarla(kullanilan, 3), g.Ondalik("kullanilan"));
             Assert.Equal(0m, g.Ondalik("kalan_miktar"));
             Assert.Equal("tukendi", g.Metin("durum"));
 
-            app.Kaydet("girdi_lot", new Kayit { ["miktar"] = kul + 5 }, id);
+            app.Kaydet("girdi_lot", new Kayit { ["miktar"] = kullanilan + 5 }, id);
             g = Satir(app, "girdi_lot", id);
             Assert.Equal(5m, g.Ondalik("kalan_miktar"));
             Assert.Equal("kullanimda", g.Metin("durum"));
 
-            Assert.Throws<Hata>(() => app.Kaydet("girdi_lot", new Kayit { ["miktar"] = kul - 1 }, id));
+            Assert.Throws<Hata>(() => app.Kaydet("girdi_lot", new Kayit { ["miktar"] = kullanilan - 1 }, id));
             Assert.Throws<Hata>(() => app.Sil("girdi_lot", id));
 
             // Karantina gibi diğer durumlar korunur; kullanılmamış lot silinir.
@@ -75,7 +75,7 @@ public sealed class GirdiKaliteSutTestleri(DemoVeritabani db)
         });
     }
 
-    // ===== 2. Kalite kayıtları
+    // ===== Kalite kayıtları
 
     [Fact]
     public void Kalite_limitleri_odadan_ya_da_ayardan_gelir_uygun_yeni_olcum_kapanir_sikayet_acik_kalir()
@@ -151,7 +151,7 @@ public sealed class GirdiKaliteSutTestleri(DemoVeritabani db)
         });
     }
 
-    // ===== 6. Süt kabulü
+    // ===== Süt kabulü
 
     [Fact]
     public void Uretimde_kullanilan_tankin_tarihi_ve_turu_degismez_silinmez()

@@ -70,17 +70,17 @@ internal sealed class AnaPencere : Window
         Background = new SolidColorBrush(Color.FromRgb(0xf4, 0xf5, 0xf7));
 
         var sol = new DockPanel { Background = Brushes.White };
-        var marka1 = new TextBlock { Text = marka.Ad, FontSize = 18, FontWeight = FontWeights.Bold, Margin = new Thickness(12, 12, 12, 0) };
-        marka1.SetResourceReference(TextBlock.ForegroundProperty, "AnaBrush");
+        var markaYazi = new TextBlock { Text = marka.Ad, FontSize = 18, FontWeight = FontWeights.Bold, Margin = new Thickness(12, 12, 12, 0) };
+        markaYazi.SetResourceReference(TextBlock.ForegroundProperty, "AnaBrush");
         var slogan = Ui.Ipucu(marka.Slogan);
         slogan.Margin = new Thickness(12, 2, 12, 10);
         var kullanici = app.Kimlik.Kullanici;
         var oturum = Ui.Ipucu("Oturum: " + kullanici?.Metin("ad") + " (" + app.Kimlik.Rol + ") · " + kullanici?.Metin("eposta"));
         oturum.Margin = new Thickness(12, 0, 12, 10);
-        DockPanel.SetDock(marka1, Dock.Top);
+        DockPanel.SetDock(markaYazi, Dock.Top);
         DockPanel.SetDock(slogan, Dock.Top);
         DockPanel.SetDock(oturum, Dock.Top);
-        sol.Children.Add(marka1);
+        sol.Children.Add(markaYazi);
         sol.Children.Add(slogan);
         sol.Children.Add(oturum);
         sol.Children.Add(hedefler);

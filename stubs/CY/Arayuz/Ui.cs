@@ -218,7 +218,7 @@ public static class Ui
         return izgara;
     }
 
-    /// <summary>Equal cells at least enYakin wide, at most sutun per row, aralik apart; rows are filled evenly.</summary>
+    /// <summary>Equal cells at least enKucuk wide, at most sutun per row, aralik apart; rows are filled evenly.</summary>
     public static UIElement DengeliIzgara(IEnumerable<UIElement> ogeler, int sutun = 4, double aralik = 16, double enKucuk = 200)
     {
         var liste = ogeler.ToList();

@@ -59,11 +59,11 @@ public class BelgeIcerigi
     /// <summary>Two columns side by side, each with its own content.</summary>
     public void IkiSutun(Action<BelgeIcerigi> sol, Action<BelgeIcerigi> sag)
     {
-        var s = new BelgeIcerigi();
-        var g = new BelgeIcerigi();
-        sol(s);
-        sag(g);
-        Html.Append("<table class=\"iki-sutun\"><tr><td>").Append(s.Html).Append("</td><td>").Append(g.Html)
+        var solIcerik = new BelgeIcerigi();
+        var sagIcerik = new BelgeIcerigi();
+        sol(solIcerik);
+        sag(sagIcerik);
+        Html.Append("<table class=\"iki-sutun\"><tr><td>").Append(solIcerik.Html).Append("</td><td>").Append(sagIcerik.Html)
             .Append("</td></tr></table>\n");
     }
 
